@@ -231,7 +231,7 @@ app.Use(async (ctx, next) =>
 
     // 有效状态下按「60s 节流」轻量自检（过期/日期前移/时间回退）；
     // 状态非有效时每次请求都自检。
-    if (svc.Status.State != LicenseState.Supported
+    if (svc.Status.State != LicenseState.Active
         || (DateTime.UtcNow - svc.LastRefreshUtc).TotalSeconds > 60)
     {
         svc.Refresh();
@@ -240,7 +240,7 @@ app.Use(async (ctx, next) =>
     // Status is read again after Refresh because Refresh may have changed the state that this
     // request is judged by.
     var lic    = svc.Status;
-    var libraSupported = lic.State == LicenseState.Supported;
+    var libraSupported = lic.State == LicenseState.Active;
 
     if (libraSupported)
     {
@@ -255,7 +255,7 @@ app.Use(async (ctx, next) =>
     var write  = method is "POST" or "PUT" or "PATCH" or "DELETE";
 
     // ---- 未激活（EXPIRED）：只允许导入许可证 / 查看授权状态 ----
-    if (lic.State == LicenseState.Expired)
+    if (lic.State == LicenseState.Inactive)
     {
         // Non-API paths such as static pages pass even when inactive, so the browser can still
         // load the page used to import a licence.
@@ -277,7 +277,7 @@ app.Use(async (ctx, next) =>
     }
 
     // ---- 授权到期（READONLY）：页面可打开、列表可查、可导出，但禁止新增/修改 ----
-    if (lic.State == LicenseState.Readonly)
+    if (lic.State == LicenseState.ReadOnly)
     {
         // In read-only mode, GET and other non-write methods always pass; only
         // POST/PUT/PATCH/DELETE under /api are blocked, except for auth and license paths.

@@ -20,9 +20,9 @@ public static class DocNameMatcher
         public string? Error { get; set; }
         public int TextLength { get; set; }
         /// <summary>唯一命中：(干部 Id, 姓名, 在全文中的首次位置)。</summary>
-        public List<(int row, string name, int pos)> InFile { get; set; } = new();
+        public List<(int Id, string Name, int pos)> InFile { get; set; } = new();
         /// <summary>在文中出现、但被多名在库干部共用的姓名 → 人工定夺。</summary>
-        public List<(string text, List<int> rows)> Ambiguous { get; set; } = new();
+        public List<(string Name, List<int> Ids)> Ambiguous { get; set; } = new();
         /// <summary>「同志」前出现、但库里没有的词 → 有人非绑定干部或填报有误。</summary>
         public List<string> UnknownNames { get; set; } = new();
     }

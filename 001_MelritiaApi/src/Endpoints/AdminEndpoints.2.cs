@@ -93,60 +93,8 @@ public static partial class AdminEndpoints
             return Results.Ok(new { success = true, message = "已保存 · 下次导出数据包即生效" });
         }).RequireAuthorization();
 
-        // ---- 生成工作包（批量导出 PAD 数据包）----
-        app.MapPost("/api/admin/packages/generate", async (GeneratePkgReq req, System.Security.Claims.ClaimsPrincipal p, MelritiaDbContext db, IWebHostEnvironment env) =>
-        {
-            var sc = await ScopeGuard.ResolveAsync(p, db);
-            if (!sc.IsAll) return Results.Json(new { success = false, message = "无权批量导出数据包" }, statusCode: 403);
-            if (!sc.CanWrite) return ScopeGuard.ReadOnlyDenied();
-            var ids = (req.MeetingIds ?? new List<int>()).Distinct().ToList();
-            if (ids.Count == 0) return Results.BadRequest(new { success = false, message = "请先选择要导出的会议（勾选后再点「生成工作包」）" });
-            var dir = Path.Combine(env.ContentRootPath, "App_Data", "packages"); Directory.CreateDirectory(dir);
-            var made = new List<object>(); int skipped = 0; long total = 0;
-            foreach (var mid in ids)
-            {
-                // 草稿：只存一份，GenSel 复用继续补充；非草稿：每次新建一个记录
-                DataPackage pending;
-                if (req.Draft == true)
-                {
-                    pending = await db.DataPackages
-                        .Where(x => x.MeetingId == mid && (x.Status ?? "") == "draft")
-                        .OrderByDescending(x => x.Id).FirstOrDefaultAsync() ?? new DataPackage();
-                    if (pending.Id == 0) db.DataPackages.Add(pending);
-                }
-                else { pending = new DataPackage(); db.DataPackages.Add(pending); }
-                pending.MeetingId = mid;
-                pending.MeetingName = mid.ToString();
-                pending.PkgNo = "PKG-" + DateTime.Now.ToString("yyyyMMdd") + "-" + mid + "-" + DateTime.Now.ToString("HHmmss");
-                pending.Status = "pending"; pending.CreatedBy = p.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? "—"; pending.CreatedAt = DateTime.Now;
-                pending.FileSize = 0;
-                await db.SaveChangesAsync();
-                try
-                {
-                    var path = Path.Combine(dir, pending.PkgNo + ".pkg");
-                    var ex = new PackageExporter(db) { PhotoRoot = Path.Combine(env.ContentRootPath, "App_Data"), Draft = req.Draft == true };
-                    ExportResult r; string? err = null;
-                    if (req.Draft == true)
-                    {
-                        // 草稿：本地打包（nk 可看细节），不生成分发文件、不加密
-                        r = await ex.ExportDraftAsync(mid, path, changedOnly: true);
-                    }
-                    else
-                    {
-                        r = await ex.ExportEncryptedAsync(mid, path);
-                        var v = PackageVerifier.Verify(path);
-                        if (!v.Ok) { err = string.Join("；", v.Errors.Take(3)); pending.CheckResult = "fail"; }
-                    }
-                    pending.FilePath = "App_Data/packages/" + pending.PkgNo + ".pkg"; pending.FileSize = r.Bytes; pending.Cadres = r.Cadres; pending.Materials = r.Photos + r.Docs;
-                    if (err == null) pending.CheckResult = "pass";
-                    await db.SaveChangesAsync();
-                    total += r.Bytes; made.Add(new { pkgId = pending.Id, pkgNo = pending.PkgNo, meetingId = mid, cadres = r.Cadres, bytes = r.Bytes, size = Size(r.Bytes), verify = err == null ? "校验通过" : "校验未通过：" + err });
-                }
-                catch (Exception ex) { pending.CheckResult = "fail"; await db.SaveChangesAsync(); made.Add(new { pkgId = pending.Id, pkgNo = pending.PkgNo, meetingId = mid, error = ex.Message }); }
-            }
-            await AuditRead(db, p, req.Draft == true ? "生成补充草稿" : "批量生成数据包", "工作包", $"{made.Count} 个会议 · 共 {Size(total)}" + (skipped > 0 ? $" · 跳过 {skipped}" : ""));
-            return Results.Ok(new { success = true, message = (req.Draft == true ? $"已生成 {made.Count} 个补充草稿（本地打包，内容与数据包一致，可下载拷贝到 PAD 覆盖，覆盖后请回PAD点「发回研究室」）" : $"已生成 {made.Count} 个数据包 · {Size(total)}（所列干部为本处室申报范围内，改任免已过滤）"), made, skipped });
-        }).RequireAuthorization();
+        // ---- 生成数据包（单场会议，见 AdminEndpoints.5 的 GeneratePkg）----
+        app.MapPost("/api/admin/packages/generate", GeneratePkg).RequireAuthorization();
 
         // ---- 销毁数据包 ----
         app.MapPost("/api/admin/packages/{pkgId:int}/destroy", async (int pkgId, System.Security.Claims.ClaimsPrincipal p, MelritiaDbContext db, Microsoft.AspNetCore.Hosting.IWebHostEnvironment env) =>
@@ -236,7 +184,7 @@ public static partial class AdminEndpoints
             foreach (var x in rows)
             {
                 var md = ParseAuditMeta(x.Detail);
-                var uSt = await db.SysUsers.Where(u => u.Username == x.User).Select(u => (int?)u.Status).FirstOrDefaultAsync();
+                var uSt = await db.SysUsers.Where(u => u.RealName == x.UserName).Select(u => (int?)u.Enabled).FirstOrDefaultAsync();
                 items.Add(new { id = x.Id, at = x.At.ToString("yyyy-MM-dd HH:mm:ss"), user = x.UserName, role = x.Role, action = x.Action, target = x.Target, detail = x.Detail, ip = x.Ip, device = x.Device, result = x.Success == 1 ? "ok" : "fail", phone = md.TryGetValue("phone", out var ph) ? ph : "—", _uSt = uSt ?? -1, _sr = md.TryGetValue("sr", out var sr) ? sr : (string?)null });
             }
             return Results.Ok(new { items, total });

@@ -28,7 +28,7 @@ public static class DocMatchEndpoints
             // Lookup failures still return HTTP 200, with ok = false and a message for the page.
             if (err is not null) return Results.Ok(new { ok = false, msg = err });
 
-            var r = DocNameMatcher.Match(Path.Combine(env.ContentRootPath, "App_Data", doc!.FilePath!), cads);
+            var r = DocNameMatcher.Match(Path.Combine(env.ContentRootPath, "App_Data", doc!.FilePath!), cads.Select(c => (c.Id, c.Name)));
             // The approval-form set covers the whole meeting, while cads may be limited to one
             // unit. As a result, unlinked only lists cadres inside the document's pool.
             var t30 = await T30IdsAsync(db, doc!.MeetingId);
@@ -42,7 +42,7 @@ public static class DocMatchEndpoints
                 // 在文件里出现了的；linked = 该人是否已上传任免审批表
                 matched = r.InFile.Select(x => new
                 {
-                    id = x.Id, name = x.Name, deptId = x.DeptId, linked = t30.Contains(x.Id),
+                    id = x.Id, name = x.Name, deptId = cads.First(c => c.Id == x.Id).DeptId, linked = t30.Contains(x.Id),
                 }),
                 ambiguous = r.Ambiguous.Select(x => new { name = x.Name, ids = x.Ids }),
                 // 文件里出现、但不在名单上的姓名
@@ -64,7 +64,7 @@ public static class DocMatchEndpoints
             var (doc, cads, err) = await LoadAsync(id, db, env);
             if (err is not null) return Results.Ok(new { ok = false, msg = err });
 
-            var r = DocNameMatcher.Match(Path.Combine(env.ContentRootPath, "App_Data", doc!.FilePath!), cads);
+            var r = DocNameMatcher.Match(Path.Combine(env.ContentRootPath, "App_Data", doc!.FilePath!), cads.Select(c => (c.Id, c.Name)));
             // Unreadable text aborts before the existing links are removed, so manual links
             // survive.
             if (!r.TextOk) return Results.Ok(new { ok = false, msg = r.Error ?? "无法读取文件内容，请在「人员」里手动勾选" });
@@ -196,7 +196,7 @@ public static class DocMatchEndpoints
     }
 
     // 载入任免文件 + 本场参会人（文件属于某单位时只取该单位的人）；记录不存在 / 文件缺失就告诉调用方
-    static async Task<(AppointDoc? doc, List<(int Id, string Name)> cads, string? err)> LoadAsync(int id, MelritiaDbContext db, IWebHostEnvironment env)
+    static async Task<(AppointDoc? doc, List<(int Id, string Name, int? DeptId)> cads, string? err)> LoadAsync(int id, MelritiaDbContext db, IWebHostEnvironment env)
     {
         var doc = await db.AppointDocs.FirstOrDefaultAsync(x => x.Id == id && x.IsDeleted == 0);
         // On any error, doc is null. Callers check err before dereferencing doc.
@@ -209,8 +209,8 @@ public static class DocMatchEndpoints
         // When the document belongs to a unit, only that unit's cadres from the meeting list are
         // candidates.
         if (doc.DeptId.HasValue) q = q.Where(x => x.DeptId == doc.DeptId.Value);
-        var rows = await q.Select(x => new { x.Id, x.Name }).ToListAsync();
-        return (doc, rows.Select(x => (x.Id, x.Name)).ToList(), null);
+        var rows = await q.ToListAsync();
+        return (doc, rows.Select(x => (x.Id, x.Name, x.DeptId)).ToList(), null);
     }
 
     /// <summary>

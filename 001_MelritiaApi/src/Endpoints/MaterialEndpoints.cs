@@ -5,6 +5,7 @@ using Melritia.Api.Compat;
 using Melritia.Domain;
 using Melritia.Domain.Entities;
 using Melritia.Infrastructure;
+using CadreIdsReq = Melritia.Api.Endpoints.WriteEndpoints.CadreOrderReq;
 
 namespace Melritia.Api.Endpoints;
 public static class MaterialEndpoints
