@@ -91,8 +91,8 @@ public static partial class AdminEndpoints
         {
             (r.SyncDone, "尚未导入干部信息（任免审批表 .lrmx）"),
             (r.IncludedTotal > 0, m == null ? "还没有会议，请先新建会议" : "当前会议还没有上会人选"),
-            (r.IncludedTotal > 0 && r.WaitingFiles == 0, $"还有 {r.WaitingFiles} 份必备材料（任免审批表 / 考察材料）未上传"),
-            (m != null && r.WaitingArtifacts == 0, $"还有 {r.WaitingArtifacts} 份任免文件未上传"),
+            (r.WaitingFiles == 0, $"还有 {r.WaitingFiles} 份必备材料（任免审批表 / 考察材料）未上传"),
+            (r.WaitingArtifacts == 0, $"还有 {r.WaitingArtifacts} 份任免文件未上传"),
             (r.BundleDone, "尚未生成数据包"),
             (r.BoundN > 0, "数据包尚未绑定平板"),
         };
