@@ -529,6 +529,9 @@ using (var scope = app.Services.CreateScope())
             // the tables are missing.
             await db.Database.MigrateAsync();
             log.LogInformation("[初始化] 数据库结构已就绪");
+            // 首次启动时 sysconfigs 此刻才建好：在这里生成并持久化签名密钥（JWT 校验的配置回调按变量取值，尚未执行）
+            jwtKey = SysConfigStore.GetOrCreate(connStr, "JwtKey", SysConfigStore.NewSecret, "JWT 签名密钥（首次启动自动生成，勿外泄）") ?? jwtKey;
+            app.Configuration["Melritia:JwtKey"] = jwtKey;
         }
         catch (Exception e)
         {

@@ -179,7 +179,7 @@ public class PackageExporter
         // otherwise fail on the existing tables.
         if (File.Exists(outPath)) File.Delete(outPath);   // 重复导出覆盖
 
-        var sb = new SqliteConnectionStringBuilder { DataSource = outPath };
+        var sb = new SqliteConnectionStringBuilder { DataSource = outPath, Pooling = false };   // 不入池：池里的连接会留在已删的旧文件上
         await using var conn = new SqliteConnection(sb.ConnectionString);
         await conn.OpenAsync();
         // Every insert below runs inside this one transaction, so the package commits as a whole.

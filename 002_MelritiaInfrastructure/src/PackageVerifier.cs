@@ -31,7 +31,7 @@ public static class PackageVerifier
         try
         {
             // Opened read-only so checking a package cannot modify it.
-            var csb = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly };
+            var csb = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = false };
             using var conn = new SqliteConnection(csb.ConnectionString);
             conn.Open();
 

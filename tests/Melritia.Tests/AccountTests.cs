@@ -144,7 +144,7 @@ public class AccountTests(AppFixture f)
     }
 
     [Fact]
-    public async Task Token_RefusedAfterKickOrDisable()
+    public async Task Token_RefusedAfterKickDisableOrRoleChange()
     {
         var (acc, id, c) = await UserAsync(f);
         var (_, _, clerk) = await UserAsync(f);
@@ -152,6 +152,9 @@ public class AccountTests(AppFixture f)
         Assert.Equal(HttpStatusCode.NotFound, (await f.Admin.PostAsync("/api/admin/users/999999/kick", null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/api/auth/me")).StatusCode);
         Assert.True(Ok(await (await f.Admin.PostAsync($"/api/admin/users/{id}/kick", null)).Json(), "success"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await c.GetAsync("/api/auth/me")).StatusCode);
+        c = f.Client(await f.LoginAsync(acc, Pwd));
+        Assert.True(Ok(await (await f.Admin.PutAsJsonAsync($"/api/admin/users/{acc}", new { role = "部领导" })).Json()));
         Assert.Equal(HttpStatusCode.Unauthorized, (await c.GetAsync("/api/auth/me")).StatusCode);
         c = f.Client(await f.LoginAsync(acc, Pwd));
         // disabled in the table only (token version unchanged): Program's own check refuses the token
@@ -213,17 +216,18 @@ public class AccountTests(AppFixture f)
     public async Task Users_LastAdminGuard_NoSelfDelete()
     {
         var (acc, _, c) = await UserAsync(f, "全部处室", "admin");
-        async Task<JsonElement> Put(string a, object b) => await (await f.Admin.PutAsJsonAsync($"/api/admin/users/{a}", b)).Json();
-        // the fixture's admin steps down for a moment (its token stays valid), so the new admin is the last enabled one
+        async Task<JsonElement> Put(string a, object b) => await (await c.PutAsJsonAsync($"/api/admin/users/{a}", b)).Json();
+        // the fixture's admin steps down for a moment (its old token ends), so the new admin is the last enabled one
         Assert.True(Ok(await Put("admin", new { role = "clerk" })));
         try
         {
+            await f.UseAdminPasswordAsync(f.AdminPassword);
             Assert.Contains("最后一个", Msg(await Put(acc, new { enabled = 0 })));
             Assert.Contains("最后一个", Msg(await Put(acc, new { role = "clerk" })));
             Assert.Contains("最后一个", Msg(await (await f.Admin.DeleteAsync($"/api/admin/users/{acc}")).Json()));
             Assert.Contains("当前登录", Msg(await (await c.DeleteAsync($"/api/admin/users/{acc}")).Json()));
         }
-        finally { Assert.True(Ok(await Put("admin", new { role = "admin" }))); }
+        finally { Assert.True(Ok(await Put("admin", new { role = "admin" }))); await f.UseAdminPasswordAsync(f.AdminPassword); }
         Assert.True(Ok(await (await f.Admin.DeleteAsync($"/api/admin/users/{acc}")).Json()));
     }
 }

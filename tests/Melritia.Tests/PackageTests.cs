@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using Melritia.Infrastructure;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -80,14 +81,26 @@ public class PackageTests(AppFixture f)
     private string PkgFile(string pkgNo) => Path.Combine(f.AppData, "packages", pkgNo + ".pkg");
 
     [Fact]
-    public async Task PadSettings_PutThenGet()
+    public async Task PadSettings_EditedDefault_PutThenGet_ReachesThePackage()
     {
-        var banner = "机密★ " + TestData.Name();
-        var put = await (await f.Admin.PutAsJsonAsync("/api/admin/pad-settings", new { bannerText = banner, fontSize = "big" })).Json();
-        Assert.True(put.GetProperty("success").GetBoolean());
-        var get = await f.Admin.GetFromJsonAsync<JsonElement>("/api/admin/pad-settings");
-        Assert.Equal(banner, get.GetProperty("bannerText").GetString());
-        Assert.False(string.IsNullOrEmpty(get.GetProperty("updatedAt").GetString()));
+        Task Clear() => AccountTests.DbAsync(f, db => db.SysConfigs.Where(x => x.ConfigKey == "pad.settings").ExecuteDeleteAsync());
+        await Clear();
+        try
+        {
+            var edited = (await f.Admin.GetFromJsonAsync<Dictionary<string, object>>("/api/admin/pad-settings"))!;
+            foreach (var key in new[] { "watermark", "fontLevel", "matOrder" }) Assert.True(edited.ContainsKey(key), key);   // the names the package reads
+            var banner = "机密★ " + TestData.Name();
+            edited["watermark"] = banner;
+            edited["matOrder"] = new[] { "exam", "t30" };
+            var put = await (await f.Admin.PutAsJsonAsync("/api/admin/pad-settings", edited)).Json();
+            Assert.True(put.GetProperty("success").GetBoolean());
+            var get = await f.Admin.GetFromJsonAsync<JsonElement>("/api/admin/pad-settings");
+            Assert.Equal(banner, get.GetProperty("watermark").GetString());
+            Assert.False(string.IsNullOrEmpty(get.GetProperty("updatedAt").GetString()));
+            var chk = await f.Admin.GetFromJsonAsync<JsonElement>($"/api/admin/packages/{await MeetingAsync()}/check");
+            Assert.Equal((banner, "[\"exam\",\"t30\"]"), (chk.GetProperty("watermark").GetString(), chk.GetProperty("matOrder").GetString()));
+        }
+        finally { await Clear(); }
     }
 
     [Fact]
@@ -138,26 +151,32 @@ public class PackageTests(AppFixture f)
     }
 
     [Fact]
-    public async Task Export_DownloadsPackageEncryptedWithMasterKey()
+    public async Task Export_DownloadsPackageEncryptedWithMasterKey_TwiceBackToBack()
     {
         var m = await MeetingAsync();
-        var r = await f.Admin.GetAsync($"/api/admin/packages/{m}/export");
-        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
-        var bytes = await r.Content.ReadAsByteArrayAsync();
-        Assert.Equal("RMSPKG01", Encoding.ASCII.GetString(bytes, 0, 8));
-        using var s = f.Factory.Services.CreateScope();
-        var plain = PackageCrypto.Decode(bytes, new PackageExporter(s.ServiceProvider.GetRequiredService<MelritiaDbContext>()).MasterKey());
-        Assert.StartsWith("SQLite format 3", Encoding.ASCII.GetString(plain, 0, 16));
+        for (var i = 0; i < 2; i++)   // the second export overwrites the first one's file
+        {
+            var r = await f.Admin.GetAsync($"/api/admin/packages/{m}/export");
+            Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+            var bytes = await r.Content.ReadAsByteArrayAsync();
+            Assert.Equal("RMSPKG01", Encoding.ASCII.GetString(bytes, 0, 8));
+            using var s = f.Factory.Services.CreateScope();
+            var plain = PackageCrypto.Decode(bytes, new PackageExporter(s.ServiceProvider.GetRequiredService<MelritiaDbContext>()).MasterKey());
+            Assert.StartsWith("SQLite format 3", Encoding.ASCII.GetString(plain, 0, 16));
+        }
     }
 
     [Fact]
     public async Task MeetingCheck_ReportsCadreWithoutResume()
     {
         var m = await MeetingAsync(secondWithoutResume: true);
-        var chk = await f.Admin.GetFromJsonAsync<JsonElement>($"/api/admin/packages/{m}/check");
-        Assert.False(chk.GetProperty("ok").GetBoolean());
-        Assert.Equal(2, chk.GetProperty("counts").GetProperty("cadres").GetInt32());
-        Assert.Contains(chk.GetProperty("errors").EnumerateArray(), e => e.GetString()!.Contains("1 名干部没有简历记录"));
+        for (var i = 0; i < 2; i++)   // the second check rebuilds the same temporary file
+        {
+            var chk = await f.Admin.GetFromJsonAsync<JsonElement>($"/api/admin/packages/{m}/check");
+            Assert.False(chk.GetProperty("ok").GetBoolean());
+            Assert.Equal(2, chk.GetProperty("counts").GetProperty("cadres").GetInt32());
+            Assert.Contains(chk.GetProperty("errors").EnumerateArray(), e => e.GetString()!.Contains("1 名干部没有简历记录"));
+        }
     }
 
     [Fact]

@@ -34,7 +34,14 @@ public class StartTests(AppFixture f)
     public async Task FirstStartSeedsOnce()
     {
         var pwdFile = File.ReadAllText(Path.Combine(f.AppData, "首次登录口令.txt"));
-        using (var second = new WebApplicationFactory<Program>()) second.CreateClient().Dispose();
+        using (var second = new WebApplicationFactory<Program>())
+        {
+            // the first run stored its signing key: its tokens still verify after a restart
+            var c = second.CreateClient();
+            c.DefaultRequestHeaders.Authorization = new("Bearer", f.AdminToken);
+            Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/api/auth/me")).StatusCode);
+        }
+        Assert.Equal(1, Scalar("select count(*) from sysconfigs where ConfigKey='JwtKey'"));
         Assert.Equal(6, Scalar("select count(*) from sysroles"));
         Assert.Equal(3, Scalar("select count(*) from depts where Code in ('yichu','erchu','rsc')"));
         Assert.Equal(1, Scalar("select count(*) from sysusers where Account='admin'"));

@@ -69,7 +69,7 @@ public static partial class AdminEndpoints
             if (c?.ConfigValue == null || c.ConfigValue.Trim().Length == 0)
             {
                 // 默认值
-                return Results.Ok(new { bannerText = "示例市委组织部　机密★★　PAD-xx", fontSize = "big", simpleTags = 1, confirmSubmit = 0, syncUpload = 0, exitSecure = "exit", reportItems = new[] { "t30", "exam", "report", "note" }, updatedAt = "" });
+                return Results.Ok(new { watermark = "示例市委组织部　机密★★　PAD-xx", fontLevel = "big", simpleTags = 1, confirmSubmit = 0, syncUpload = 0, exitSecure = "exit", matOrder = new[] { "t30", "exam", "report", "note" }, updatedAt = "" });
             }
             return Results.Content(c.ConfigValue, "application/json");
         }).RequireAuthorization();

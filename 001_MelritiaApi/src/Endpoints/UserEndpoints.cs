@@ -112,6 +112,7 @@ public static class UserEndpoints
                         if (g is not null) return Results.Ok(new { ok = false, msg = g });
                         foreach (var x in old) db.SysUserRoles.Remove(x);
                         db.SysUserRoles.Add(new SysUserRole { UserId = u.Id, RoleId = role.Id });
+                        u.TokenVersion++; // 改角色即踢下线，旧令牌里的角色声明作废
                     }
                 }
 
