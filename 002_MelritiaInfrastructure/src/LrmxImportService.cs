@@ -49,6 +49,11 @@ public static class LrmxImportService
         cadre.EduFullSchool = p.EduFullSchool ?? p.EduFullDegreeSchool;
         cadre.EduInLevel = p.EduInLevel; cadre.EduInDegree = p.EduInDegree;
         cadre.EduInSchool = p.EduInSchool ?? p.EduInDegreeSchool;
+        // 学位毕业院校系存到 *Major，导出时写回同一标签
+        cadre.EduFullMajor = p.EduFullDegreeSchool; cadre.EduInMajor = p.EduInDegreeSchool;
+        // 呈报单位按处室名称对上处室；对不上时保留原处室
+        if (p.ReportDept != null && await db.Depts.FirstOrDefaultAsync(x => x.Name == p.ReportDept.Trim()) is { } dept)
+            cadre.DeptId = dept.Id;
         cadre.CurrentPost = p.CurrentPost; cadre.ProposedPost = p.ProposedPost; cadre.DismissPost = p.DismissPost;
         cadre.Rewards = p.Rewards; cadre.Exams = p.Exams; cadre.AppointReason = p.AppointReason;
         cadre.UpdatedAt = DateTime.Now;
@@ -124,6 +129,9 @@ public static class LrmxImportService
                     old.FileSize = new FileInfo(fullDoc).Length;
                     old.Version = ver; old.UploadedBy = uploader; old.UploadedAt = DateTime.Now;
                     old.Status = "pending";
+                    // 回收站里的旧行：按新文件复活，_trash 里的旧文件随之删掉
+                    if (!string.IsNullOrEmpty(old.TrashPath)) try { System.IO.File.Delete(Path.Combine(appDataRoot, old.TrashPath)); } catch { }
+                    old.IsDeleted = 0; old.TrashPath = null; old.DeletedAt = null; old.PrevStatus = null;
                 }
                 else
                     db.Materials.Add(new Material

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using Melritia.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace Melritia.Tests;
@@ -47,6 +48,29 @@ public class LrmxTests(AppFixture f)
         Assert.Equal(src.Family.Select(x => (x.Relation, x.Name, x.Birth, x.Political, x.WorkUnit)), back.Family.Select(x => (x.Relation, x.Name, x.Birth, x.Political, x.WorkUnit)));
         Assert.Equal(png, back.Photo);
     }
+
+    [Fact]
+    public async Task Lrmx_ReportDeptScopesRoster_ExportReimportKeepsDeptAndDegreeSchools()
+    {
+        var m = await TestData.CreateMeetingAsync(f.Admin);
+        static string Xml(string name, string dept) => TestData.LrmxXml(name).Replace("<Version>", $"<ChengBaoDanWei>{dept}</ChengBaoDanWei>" +
+            "<QuanRiZhiJiaoYu_XueWei_BiYeYuanXiaoXi>浙江大学</QuanRiZhiJiaoYu_XueWei_BiYeYuanXiaoXi><ZaiZhiJiaoYu_XueWei_BiYeYuanXiaoXi>中央党校</ZaiZhiJiaoYu_XueWei_BiYeYuanXiaoXi><Version>");
+        var name = TestData.Name();
+        var a = (await TestData.ImportLrmxAsync(f.Admin, m, Xml(name, "干部一处"))).GetProperty("cadreId").GetInt32();
+        await TestData.ImportLrmxAsync(f.Admin, m, Xml(TestData.Name(), "干部二处"));
+        var own = (await AccountTests.UserAsync(f)).C;   // 本处室 account of 干部一处
+        async Task<int[]> Seen() => (await own.GetFromJsonAsync<JsonElement>($"/api/meetings/{m}/cadres")).EnumerateArray().Select(x => x.GetProperty("id").GetInt32()).ToArray();
+        Assert.Equal(new[] { a }, await Seen());
+
+        await TestData.ImportLrmxAsync(f.Admin, m, Xml(name, "没有这个处室"));   // no match: the department stays
+        var bytes = await f.Admin.GetByteArrayAsync($"/api/admin/cadres/{a}/lrmx");
+        var text = Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3);
+        var back = LrmxImporter.ParseText(text);
+        Assert.Equal(("干部一处", "浙江大学", "中央党校"), (back.ReportDept, back.EduFullDegreeSchool, back.EduInDegreeSchool));
+        await AccountTests.DbAsync(f, async db => (await db.Cadres.FirstAsync(x => x.Id == a)).DeptId = null);
+        Assert.Equal(a, (await TestData.ImportLrmxAsync(f.Admin, m, text)).GetProperty("cadreId").GetInt32());
+        Assert.Equal(new[] { a }, await Seen());
+    }
 }
 
 public class LrmxImporterTests
@@ -59,6 +83,17 @@ public class LrmxImporterTests
         Assert.Equal("某单位科员\n其间：2008.09--2010.07 在职研究生学习", r[1].Content);
         Assert.Equal("某局副局长（2016.01--2016.06 挂职锻炼）", r[2].Content);
     }
+    [Theory]
+    [InlineData("2018.09--至今")]
+    [InlineData("2021.03—至今")]
+    [InlineData("2019.01至今")]
+    public void SplitResume_PeriodToNowStartsEntry(string period)
+    {
+        var r = LrmxImporter.SplitResume($"2015.07--2018.09 某局科长\n{period} 某县县长");
+        Assert.Equal(new[] { "2015.07--2018.09", period }, r.Select(x => x.Period));
+        Assert.Equal(("某局科长", "某县县长"), (r[0].Content, r[1].Content));
+    }
+
     const string Resume2 = "2001.09--2005.07 某大学学习\n2005.07--2015.03 某单位科员\n其间：2008.09--2010.07 在职研究生学习\n2015.03--至今 某局副局长（2016.01--2016.06 挂职锻炼）";
 
     [Theory]

@@ -79,7 +79,7 @@ public class MaterialTests(AppFixture f)
         var id = I(await TestData.UploadMaterialAsync(f.Admin, m, c, "report", content: TestData.Pdf("keep")), "id");
         var orig = Directory.GetFiles(Path.Combine(f.AppData, "uploads", m.ToString(), c.ToString()), "report_*").Single();
         Assert.True((await (await f.Admin.DeleteAsync($"/api/admin/materials/{id}")).Json()).GetProperty("ok").GetBoolean());
-        var trash = Path.Combine(f.AppData, "_trash", DateTime.Now.ToString("yyyyMMdd"), Path.GetFileName(orig));
+        var trash = Path.Combine(f.AppData, "_trash", DateTime.Now.ToString("yyyyMMdd"), id + "_" + Path.GetFileName(orig));
         Assert.False(File.Exists(orig));
         Assert.True(File.Exists(trash));
         var bin = await f.Admin.GetFromJsonAsync<JsonElement>("/api/admin/recycle");
@@ -105,6 +105,45 @@ public class MaterialTests(AppFixture f)
         Assert.True(I(purge, "cleared") >= 1);
         Assert.Equal(HttpStatusCode.NotFound, (await f.Admin.GetAsync($"/api/admin/materials/{old}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await f.Admin.GetAsync($"/api/admin/materials/{recent}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Material_UploadAfterDelete_IsLiveWithNewFile()
+    {
+        var (m, c) = await MeetingWithCadre();
+        var id = I(await TestData.UploadMaterialAsync(f.Admin, m, c, "exam", content: TestData.Pdf("old")), "id");
+        await f.Admin.DeleteAsync($"/api/admin/materials/{id}");
+        var trash = Directory.GetFiles(Path.Combine(f.AppData, "_trash", DateTime.Now.ToString("yyyyMMdd")), id + "_exam_*").Single();
+        var up = await TestData.UploadMaterialAsync(f.Admin, m, c, "exam", content: TestData.Pdf("new"));
+        Assert.Equal((id, "v2"), (I(up, "id"), S(up, "version")));
+        Assert.DoesNotContain((await f.Admin.GetFromJsonAsync<JsonElement>("/api/admin/recycle")).GetProperty("materials").EnumerateArray(), x => I(x, "id") == id);
+        Assert.False(File.Exists(trash));
+        Assert.Equal(TestData.Pdf("new"), await f.Admin.GetByteArrayAsync($"/api/admin/materials/{id}/download"));
+    }
+
+    [Fact]
+    public async Task Material_SameStoredName_EachRestoreGivesItsOwnFile()
+    {
+        var m = await TestData.CreateMeetingAsync(f.Admin);
+        var ids = new List<int>();
+        foreach (var text in new[] { "first", "second" })
+        {
+            var c = await TestData.AddCadreAsync(f.Admin, m);
+            var id = I(await TestData.UploadMaterialAsync(f.Admin, m, c, "exam", content: TestData.Pdf(text)), "id");
+            var rel = $"uploads/{m}/{c}/exam_20260101000000.pdf";   // the name two uploads in one second get
+            await Db(async db =>
+            {
+                var row = await db.Materials.SingleAsync(x => x.Id == id);
+                File.Move(Path.Combine(f.AppData, row.FilePath!), Path.Combine(f.AppData, rel));
+                row.FilePath = rel;
+                await db.SaveChangesAsync();
+            });
+            ids.Add(id);
+        }
+        foreach (var id in ids) await f.Admin.DeleteAsync($"/api/admin/materials/{id}");
+        foreach (var id in ids) Assert.True((await Post($"/api/admin/recycle/material/{id}/restore", new { })).GetProperty("success").GetBoolean());
+        Assert.Equal(TestData.Pdf("first"), await f.Admin.GetByteArrayAsync($"/api/admin/materials/{ids[0]}/download"));
+        Assert.Equal(TestData.Pdf("second"), await f.Admin.GetByteArrayAsync($"/api/admin/materials/{ids[1]}/download"));
     }
 
     [Fact]

@@ -49,7 +49,7 @@ public class MeetingTests(AppFixture f)
         var mid = await TestData.CreateMeetingAsync(f.Admin);
         var a = await TestData.AddCadreAsync(f.Admin, mid);
         var b = await TestData.AddCadreAsync(f.Admin, mid);
-        // no route gives a cadre a department of its own: set it as test data
+        // departments set as test data (an .lrmx import sets one from 呈报单位)
         await SetDept(a, await DeptId("yichu"));
         await SetDept(b, await DeptId("erchu"));
         var own = (await AccountTests.UserAsync(f, ScopeGuard.OwnDept)).C;
@@ -192,6 +192,31 @@ public class MeetingTests(AppFixture f)
         Assert.Contains("不存在", Msg(await J(Post, $"/api/admin/cadres/{src}/merge", new { intoId = keep })));
         var own = (await AccountTests.UserAsync(f, ScopeGuard.OwnDept)).C;
         Assert.Equal(new[] { keep }, Ids((await Call(Get, $"/api/meetings/{m1}/cadres", null, own)).J));   // department filled from the merged record
+    }
+
+    [Fact]
+    public async Task Merge_BothOnOneMeeting_DropsSourceT30AndReceipt()
+    {
+        var name = TestData.Name("吴");
+        var m = await TestData.CreateMeetingAsync(f.Admin);
+        var keep = (await TestData.ImportLrmxAsync(f.Admin, m, TestData.LrmxXml(name, birth: "198001"))).GetProperty("cadreId").GetInt32();
+        var src = (await TestData.ImportLrmxAsync(f.Admin, m, TestData.LrmxXml(name, birth: "198105"))).GetProperty("cadreId").GetInt32();
+        await AccountTests.DbAsync(f, db =>
+        {
+            foreach (var c in new[] { keep, src })
+                db.ReadReceipts.Add(new ReadReceipt { MeetingId = m, CadreId = c, MaterialType = "t30", PadNo = "PAD-01", ReadAt = DateTime.Now, ImportedAt = DateTime.Now });
+            return Task.CompletedTask;
+        });
+        var j = await J(Post, $"/api/admin/cadres/{src}/merge", new { intoId = keep });
+        Assert.True(Ok(j));
+        Assert.DoesNotContain("材料", j.GetProperty("moved").GetString());
+        Assert.Contains("名单去重1", j.GetProperty("moved").GetString());
+        Assert.Equal(new[] { keep }, Ids(await J(Get, $"/api/meetings/{m}/cadres")));
+        await AccountTests.DbAsync(f, async db =>
+        {
+            Assert.Equal(keep, (await db.Materials.SingleAsync(x => x.MeetingId == m && x.Type == "t30")).CadreId);
+            Assert.Equal(keep, (await db.ReadReceipts.SingleAsync(x => x.MeetingId == m)).CadreId);
+        });
     }
 }
 

@@ -85,6 +85,9 @@ public static class MaterialEndpoints
                 mat.FilePath = rel.Replace('\\','/'); mat.FileSize = file.Length; mat.Version = newVer;
                 mat.UploadedBy = by; mat.UploadedAt = DateTime.Now; mat.Status = "pending";
                 if (pages.HasValue) mat.Pages = pages.Value;
+                // 回收站里的旧行：按新文件复活，_trash 里的旧文件随之删掉
+                if (!string.IsNullOrEmpty(mat.TrashPath)) try { File.Delete(Path.Combine(env.ContentRootPath, "App_Data", mat.TrashPath)); } catch { }
+                mat.IsDeleted = 0; mat.TrashPath = null; mat.DeletedAt = null; mat.PrevStatus = null;
                 matId = mat.Id;
             }
             await db.SaveChangesAsync();
@@ -293,7 +296,8 @@ public static class MaterialEndpoints
                 {
                     var trashDir = Path.Combine(env.ContentRootPath, "App_Data", "_trash", DateTime.Now.ToString("yyyyMMdd"));
                     Directory.CreateDirectory(trashDir);
-                    var trashFile = Path.Combine(trashDir, Path.GetFileName(full));
+                    // 存储名只在本干部目录内唯一：前面加材料 Id，免得别人的同名文件互相覆盖
+                    var trashFile = Path.Combine(trashDir, m.Id + "_" + Path.GetFileName(full));
                     try { File.Move(full, trashFile, overwrite:true); trashMoved = Path.GetRelativePath(Path.Combine(env.ContentRootPath,"App_Data"), trashFile).Replace('\\','/'); }
                     catch { /* 实体文件已无法转移（可能被占用）——元数据仍然移入回收站 */ }
                 }

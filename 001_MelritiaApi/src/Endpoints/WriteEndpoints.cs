@@ -280,10 +280,18 @@ public static class WriteEndpoints
                 if (relKeys.Contains(k)) { db.CadreRelations.Remove(r); continue; }
                 r.CadreId = dst.Id; relKeys.Add(k); moved["其他关系"] = moved.GetValueOrDefault("其他关系") + 1;
             }
-            // 批注 / 已阅回执 / 材料 / 任免文件关联（没有去重键，直接划过去）
+            // 批注 / 任免文件关联（没有去重键，直接划过去）；已阅回执 / 材料按唯一键去重，保留档案已有的丢弃
             foreach (var n in await db.CadreNotes.Where(x => x.CadreId == id).ToListAsync()) { n.CadreId = dst.Id; moved["批注"] = moved.GetValueOrDefault("批注") + 1; }
-            foreach (var rr in await db.ReadReceipts.Where(x => x.CadreId == id).ToListAsync()) { rr.CadreId = dst.Id; moved["已阅回执"] = moved.GetValueOrDefault("已阅回执") + 1; }
-            foreach (var mat in await db.Materials.Where(x => x.CadreId == id).ToListAsync()) { mat.CadreId = dst.Id; moved["材料"] = moved.GetValueOrDefault("材料") + 1; }
+            foreach (var rr in await db.ReadReceipts.Where(x => x.CadreId == id).ToListAsync())
+            {
+                if (await db.ReadReceipts.AnyAsync(x => x.CadreId == dst.Id && x.MeetingId == rr.MeetingId && x.MaterialType == rr.MaterialType && x.PadNo == rr.PadNo)) { db.ReadReceipts.Remove(rr); continue; }
+                rr.CadreId = dst.Id; moved["已阅回执"] = moved.GetValueOrDefault("已阅回执") + 1;
+            }
+            foreach (var mat in await db.Materials.Where(x => x.CadreId == id).ToListAsync())
+            {
+                if (await db.Materials.AnyAsync(x => x.CadreId == dst.Id && x.MeetingId == mat.MeetingId && x.Type == mat.Type)) { db.Materials.Remove(mat); continue; }
+                mat.CadreId = dst.Id; moved["材料"] = moved.GetValueOrDefault("材料") + 1;
+            }
             foreach (var ac in await db.AppointDocCadres.Where(x => x.CadreId == id).ToListAsync()) { ac.CadreId = dst.Id; moved["任免文件关联"] = moved.GetValueOrDefault("任免文件关联") + 1; }
             // 出生年月/民族按请求补；处室为空时用被合并档案的
             if (!string.IsNullOrWhiteSpace(req.birth)) dst.Birth = req.birth;
