@@ -136,7 +136,12 @@ public static class DocNameMatcher
         string ext = Path.GetExtension(fullPath).ToLowerInvariant();
         try
         {
-            if (ext == ".docx") return FromDocx(fullPath);
+            if (ext == ".docx")
+            {
+                var d = FromDocx(fullPath);
+                if (d == null) error = "该 docx 文件缺少正文（word/document.xml），无法自动识别姓名，请在「人员」里手动勾选。";
+                return d;
+            }
             if (ext == ".txt") return File.ReadAllText(fullPath, Encoding.UTF8);
             if (ext == ".pdf")
             {
@@ -165,8 +170,7 @@ public static class DocNameMatcher
     {
         using var zip = System.IO.Compression.ZipFile.OpenRead(path);
         var entry = zip.GetEntry("word/document.xml");
-        // A docx without a body part returns null, so ExtractText returns null with error still
-        // null.
+        // A docx without a body part returns null; ExtractText then gives the reason.
         if (entry == null) return null;
         using var sr = new StreamReader(entry.Open(), Encoding.UTF8);
         string xml = sr.ReadToEnd();
@@ -190,11 +194,12 @@ public static class DocNameMatcher
             foreach (var a in args) psi.ArgumentList.Add(a);
             using var p = System.Diagnostics.Process.Start(psi);
             if (p == null) return null;
-            // Stdout is read to the end before waiting, so a full pipe can't stall the child.
-            string o = p.StandardOutput.ReadToEnd();
-            // Waits up to 20 s. If the process is still running, reading ExitCode throws and the
-            // catch returns null.
-            p.WaitForExit(20000);
+            // Both pipes are drained in the background, so a full pipe can't stall the child and
+            // the 20 s wait bounds the whole run; a tool still running then is killed.
+            var ot = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
+            if (!p.WaitForExit(20000)) { try { p.Kill(true); } catch { } return null; }
+            string o = ot.Result;
             return p.ExitCode == 0 && o.Length > 0 ? o : null;
         }
         catch { return null; }

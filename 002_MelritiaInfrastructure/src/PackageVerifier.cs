@@ -48,12 +48,13 @@ public static class PackageVerifier
 
             // 2. 配置项齐不齐
             var cfg = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            using (var cmd = conn.CreateCommand())
-            {
-                cmd.CommandText = "select k, v from pkg_config";
-                using var rd = cmd.ExecuteReader();
-                while (rd.Read()) cfg[rd.GetString(0)] = rd.IsDBNull(1) ? "" : rd.GetString(1);
-            }
+            if (tables.Contains("pkg_config"))
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = "select k, v from pkg_config";
+                    using var rd = cmd.ExecuteReader();
+                    while (rd.Read()) cfg[rd.GetString(0)] = rd.IsDBNull(1) ? "" : rd.GetString(1);
+                }
             foreach (var k in RequiredConfig)
                 if (!cfg.ContainsKey(k) || string.IsNullOrWhiteSpace(cfg[k])) rep.MissingConfig.Add(k);
 
@@ -96,7 +97,8 @@ public static class PackageVerifier
             rep.Docs = Count(conn, "appointdocs");
             rep.PadBound = Count(conn, "pad_bound");
 
-            // 4. 互相一致性
+            // 4. 互相一致性（缺 cadres / resumes 表时无从比对，报告到缺表为止）
+            if (rep.MissingTables.Contains("cadres") || rep.MissingTables.Contains("resumes")) return rep;
             if (int.TryParse(cfg.GetValueOrDefault("cadreCount"), out var declared) && declared != rep.Cadres)
                 rep.Errors.Add($"配置 cadreCount={declared} 与实际 {rep.Cadres} 不一致");
 

@@ -13,7 +13,7 @@ namespace Melritia.Infrastructure;
 public static class PdfConverter
 {
     static readonly object _lock = new();
-    static bool _checked;
+    static volatile bool _checked;
     static string? _soffice;
 
     /// <summary>环境里有没有可用的 LibreOffice。</summary>
@@ -34,54 +34,58 @@ public static class PdfConverter
         lock (_lock)
         {
             if (_checked) return;
-            // Set before probing so a failing or slow probe is never repeated; if every candidate
-            // fails, Available stays false until restart.
-            _checked = true;   // 探测本身就是开销，不管结果如何都只探一次
-            string? env = Environment.GetEnvironmentVariable("MELRITIA_SOFFICE");
-            if (!string.IsNullOrWhiteSpace(env) && File.Exists(env))
+            // Set only once the probe has finished (finally below), so a failing or slow probe is
+            // never repeated and no caller sees the flag before the path; if every candidate fails,
+            // Available stays false until restart.
+            try
             {
-                _soffice = env;   // 运维显式指定时直接采信，不再单独验
-                return;
-            }
-            string[] candidates =
-            {
-                "soffice",                                              // PATH 上的裸命令
-                "soffice.exe",
-                "soffice.com",
-                @"C:\Program Files\LibreOffice\program\soffice.exe",
-                @"C:\Program Files (x86)\LibreOffice\program\soffice.exe",
-                "/usr/bin/soffice",
-                "/usr/lib/libreoffice/program/soffice"
-            };
-            foreach (string c in candidates)
-            {
-                try
+                string? env = Environment.GetEnvironmentVariable("MELRITIA_SOFFICE");
+                if (!string.IsNullOrWhiteSpace(env) && File.Exists(env))
                 {
-                    // Any separator means a concrete path, which only needs to exist; bare names
-                    // go through PATH and must actually run.
-                    if (c.Contains('/') || c.Contains('\\'))
-                    {
-                        if (File.Exists(c)) { _soffice = c; return; }
-                    }
-                    else
-                    {
-                        var psi = new ProcessStartInfo(c, "--version")
-                        {
-                            RedirectStandardOutput = true,
-                            RedirectStandardError = true,
-                            UseShellExecute = false,
-                            CreateNoWindow = true
-                        };
-                        using var p = Process.Start(psi);
-                        // Only a clean exit within 8 seconds counts; a hung or failing start is
-                        // killed and the next candidate is tried.
-                        if (p != null && p.WaitForExit(8000) && p.ExitCode == 0)
-                        { _soffice = c; return; }
-                        try { p?.Kill(true); } catch { }
-                    }
+                    _soffice = env;   // 运维显式指定时直接采信，不再单独验
+                    return;
                 }
-                catch { /* 这个候选不可用，换下一个 */ }
+                string[] candidates =
+                {
+                    "soffice",                                              // PATH 上的裸命令
+                    "soffice.exe",
+                    "soffice.com",
+                    @"C:\Program Files\LibreOffice\program\soffice.exe",
+                    @"C:\Program Files (x86)\LibreOffice\program\soffice.exe",
+                    "/usr/bin/soffice",
+                    "/usr/lib/libreoffice/program/soffice"
+                };
+                foreach (string c in candidates)
+                {
+                    try
+                    {
+                        // Any separator means a concrete path, which only needs to exist; bare names
+                        // go through PATH and must actually run.
+                        if (c.Contains('/') || c.Contains('\\'))
+                        {
+                            if (File.Exists(c)) { _soffice = c; return; }
+                        }
+                        else
+                        {
+                            var psi = new ProcessStartInfo(c, "--version")
+                            {
+                                RedirectStandardOutput = true,
+                                RedirectStandardError = true,
+                                UseShellExecute = false,
+                                CreateNoWindow = true
+                            };
+                            using var p = Process.Start(psi);
+                            // Only a clean exit within 8 seconds counts; a hung or failing start is
+                            // killed and the next candidate is tried.
+                            if (p != null && p.WaitForExit(8000) && p.ExitCode == 0)
+                            { _soffice = c; return; }
+                            try { p?.Kill(true); } catch { }
+                        }
+                    }
+                    catch { /* 这个候选不可用，换下一个 */ }
+                }
             }
+            finally { _checked = true; }   // 探测本身就是开销，不管结果如何都只探一次
         }
     }
 
@@ -136,6 +140,9 @@ public static class PdfConverter
                 foreach (string arg in args) psi.ArgumentList.Add(arg);
                 using var p = Process.Start(psi);
                 if (p == null) return null;
+                // Output is drained so a chatty conversion can't stall on a full pipe.
+                _ = p.StandardOutput.ReadToEndAsync();
+                _ = p.StandardError.ReadToEndAsync();
                 // Three-minute cap; a hung conversion is killed and reported as failure rather
                 // than blocking the caller.
                 if (!p.WaitForExit(180_000)) { try { p.Kill(true); } catch { } return null; }

@@ -24,8 +24,8 @@ public static class SysConfigStore
         catch { return null; }
     }
 
-    /// <summary>写入（覆盖）一个配置项</summary>
-    public static bool Set(string connStr, string key, string value, string remark, string? by = null)
+    /// <summary>写入（覆盖）一个配置项；keepExisting 时只填补缺失或空白的值，已有的值不动</summary>
+    public static bool Set(string connStr, string key, string value, string remark, string? by = null, bool keepExisting = false)
     {
         try
         {
@@ -36,7 +36,9 @@ public static class SysConfigStore
             cmd.CommandText = @"
                 insert into sysconfigs(ConfigKey,ConfigValue,Remark,IsSecret,UpdatedAt,UpdatedBy)
                 values(@k,@v,@r,1,@t,@by)
-                on duplicate key update ConfigValue=@v, Remark=@r, UpdatedAt=@t, UpdatedBy=@by";
+                on duplicate key update " + (keepExisting
+                ? "ConfigValue=if(trim(coalesce(ConfigValue,''))='', @v, ConfigValue)"
+                : "ConfigValue=@v, Remark=@r, UpdatedAt=@t, UpdatedBy=@by");
             cmd.Parameters.AddWithValue("@k", key);
             cmd.Parameters.AddWithValue("@v", value);
             cmd.Parameters.AddWithValue("@r", remark);
@@ -56,8 +58,12 @@ public static class SysConfigStore
         // Whitespace-only values count as missing and are overwritten.
         if (!string.IsNullOrWhiteSpace(v)) return v;
         var created = factory();
-        // If Set fails, the generated value is discarded and null is returned.
-        return Set(connStr, key, created, remark) ? created : null;
+        // The write keeps a value that is already stored (one a read error hid, or one another
+        // process wrote meanwhile), and what is stored then is returned; if nothing is stored,
+        // null is returned.
+        Set(connStr, key, created, remark, keepExisting: true);
+        v = Get(connStr, key);
+        return string.IsNullOrWhiteSpace(v) ? null : v;
     }
 
     /// <summary>生成一串 384 位高熵密钥</summary>

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using Melritia.Infrastructure;
 using Microsoft.AspNetCore.Mvc.Testing;
 using MySqlConnector;
 using Xunit;
@@ -47,6 +48,15 @@ public class StartTests(AppFixture f)
         Assert.Equal(1, Scalar("select count(*) from sysusers where Account='admin'"));
         Assert.Equal(pwdFile, File.ReadAllText(Path.Combine(f.AppData, "首次登录口令.txt")));
         Assert.NotNull(await f.LoginAsync("admin", f.AdminPassword));
+    }
+
+    [Fact]
+    public void ConfigGetOrCreate_KeepsTheValueStoredMeanwhile()
+    {
+        var key = "test." + Guid.NewGuid().ToString("N");
+        // the factory runs between the read and the write: another process stores its value then
+        var got = SysConfigStore.GetOrCreate(AppFixture.ConnStr, key, () => { SysConfigStore.Set(AppFixture.ConnStr, key, "other", "t"); return "mine"; }, "t");
+        Assert.Equal(("other", "other"), (got, SysConfigStore.Get(AppFixture.ConnStr, key)));
     }
 
     [Fact]
