@@ -35,10 +35,10 @@ var connStr = Environment.GetEnvironmentVariable("MELRITIA_MYSQL")
     ?? "server=127.0.0.1;port=3307;database=melritia;user=melritia;password='';CharSet=utf8mb4;SslMode=None;AllowPublicKeyRetrieval=true;ConnectionTimeout=10;DefaultCommandTimeout=30;MinimumPoolSize=2;MaximumPoolSize=40;ConnectionIdleTimeout=60;ConnectionLifeTime=300";
 
 // ===== 签名密钥：优先用数据库 SysConfig 中持久化的版本，没有就首启随机生成并写入 =====
-// 数据库不可达时才退到配置项 Melritia:JwtKey，再退到内置兜底值。
+// 数据库不可达时才退到配置项 Melritia:JwtKey，再退到本次进程随机生成的密钥。
 var jwtKey = SysConfigStore.GetOrCreate(connStr, "JwtKey", SysConfigStore.NewSecret, "JWT 签名密钥（首次启动自动生成，勿外泄）")
           ?? builder.Configuration["Melritia:JwtKey"]
-          ?? "MELRITIA-FALLBACK-KEY-db-unreachable-change-me!!";
+          ?? SysConfigStore.NewSecret();
 var jwtIssuer = builder.Configuration["Melritia:JwtIssuer"] ?? "melritia";
 // 把实际使用的密钥写回配置，供读取 IConfiguration 的代码使用
 builder.Configuration["Melritia:JwtKey"] = jwtKey;
@@ -504,13 +504,14 @@ if (args.Any(a => string.Equals(a, "--reset-admin", StringComparison.OrdinalIgno
     var rdataDir = Path.Combine(app.Environment.ContentRootPath, builder.Configuration["Melritia:DataDir"] ?? "App_Data");
     Directory.CreateDirectory(rdataDir);
     var rtxt = "默认管理员\r\n账号：" + adm.Account + "\r\n初始口令：" + newPwd + "\r\n\r\n（本文件由「重置管理员口令」生成，登录后请立即修改口令并删除本文件）\r\n生成时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n";
-    try { await File.WriteAllTextAsync(Path.Combine(rdataDir, "首次登录口令.txt"), rtxt, new UTF8Encoding(true)); } catch { }
+    var rsaved = true;
+    try { await File.WriteAllTextAsync(Path.Combine(rdataDir, "首次登录口令.txt"), rtxt, new UTF8Encoding(true)); } catch { rsaved = false; }
     Console.WriteLine();
     Console.WriteLine("==================================================");
     Console.WriteLine("  管理员口令已重置");
     Console.WriteLine("  账号：" + adm.Account);
     Console.WriteLine("  新口令：" + newPwd);
-    Console.WriteLine("  已写入：" + Path.Combine(rdataDir, "首次登录口令.txt"));
+    Console.WriteLine((rsaved ? "  已写入：" : "  未能写入：") + Path.Combine(rdataDir, "首次登录口令.txt"));
     Console.WriteLine("==================================================");
     Console.WriteLine();
     return 0;

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text.Json;
 using Melritia.Api.Auth;
+using Melritia.Domain.Entities;
 using Melritia.Infrastructure;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -151,7 +152,12 @@ public class AccountTests(AppFixture f)
         Assert.Equal(HttpStatusCode.Forbidden, (await clerk.PostAsync($"/api/admin/users/{id}/kick", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await f.Admin.PostAsync("/api/admin/users/999999/kick", null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/api/auth/me")).StatusCode);
-        Assert.True(Ok(await (await f.Admin.PostAsync($"/api/admin/users/{id}/kick", null)).Json(), "success"));
+        // an admin who holds another role too is still an admin
+        var (bossAcc, bossId, _) = await UserAsync(f);
+        await DbAsync(f, async db => db.SysUserRoles.Add(new SysUserRole { UserId = bossId, RoleId = await db.SysRoles.Where(r => r.Code == "admin").Select(r => r.Id).FirstAsync() }));
+        var boss = f.Client(await f.LoginAsync(bossAcc, Pwd));
+        Assert.True(Ok(await (await boss.PostAsync($"/api/admin/users/{id}/kick", null)).Json(), "success"));
+        await DbAsync(f, async db => (await db.SysUsers.FirstAsync(x => x.Id == bossId)).Enabled = 0);
         Assert.Equal(HttpStatusCode.Unauthorized, (await c.GetAsync("/api/auth/me")).StatusCode);
         c = f.Client(await f.LoginAsync(acc, Pwd));
         Assert.True(Ok(await (await f.Admin.PutAsJsonAsync($"/api/admin/users/{acc}", new { role = "部领导" })).Json()));
@@ -224,7 +230,8 @@ public class AccountTests(AppFixture f)
             await f.UseAdminPasswordAsync(f.AdminPassword);
             Assert.Contains("最后一个", Msg(await Put(acc, new { enabled = 0 })));
             Assert.Contains("最后一个", Msg(await Put(acc, new { role = "clerk" })));
-            Assert.Contains("最后一个", Msg(await (await f.Admin.DeleteAsync($"/api/admin/users/{acc}")).Json()));
+            // account management is for the admin role only: the stepped-down admin is refused
+            Assert.Equal(HttpStatusCode.Forbidden, (await f.Admin.DeleteAsync($"/api/admin/users/{acc}")).StatusCode);
             Assert.Contains("当前登录", Msg(await (await c.DeleteAsync($"/api/admin/users/{acc}")).Json()));
         }
         finally { Assert.True(Ok(await Put("admin", new { role = "admin" }))); await f.UseAdminPasswordAsync(f.AdminPassword); }
@@ -249,7 +256,8 @@ public class ScopeGuardTests(AppFixture f)
         Assert.True(!own.IsAll && own.CanWrite && own.DeptId == yichu);
         var ro = await User(ScopeGuard.AllReadOnly);
         Assert.True(ro.IsAll && !ro.CanWrite);
-        Assert.True((await User(null)).IsAll);   // no scope = all departments
+        var none = await User(null);   // no scope = own department, writable
+        Assert.True(!none.IsAll && none.CanWrite && none.DeptId == yichu);
         var unknown = await Of("nobody_" + Guid.NewGuid().ToString("N"));
         Assert.True(!unknown.IsAll && unknown.ReadOnly && unknown.DeptId == null);
     }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -57,8 +58,9 @@ public class LrmxTests(AppFixture f)
             "<QuanRiZhiJiaoYu_XueWei_BiYeYuanXiaoXi>浙江大学</QuanRiZhiJiaoYu_XueWei_BiYeYuanXiaoXi><ZaiZhiJiaoYu_XueWei_BiYeYuanXiaoXi>中央党校</ZaiZhiJiaoYu_XueWei_BiYeYuanXiaoXi><Version>");
         var name = TestData.Name();
         var a = (await TestData.ImportLrmxAsync(f.Admin, m, Xml(name, "干部一处"))).GetProperty("cadreId").GetInt32();
-        await TestData.ImportLrmxAsync(f.Admin, m, Xml(TestData.Name(), "干部二处"));
+        var b = (await TestData.ImportLrmxAsync(f.Admin, m, Xml(TestData.Name(), "干部二处"))).GetProperty("cadreId").GetInt32();
         var own = (await AccountTests.UserAsync(f)).C;   // 本处室 account of 干部一处
+        Assert.Equal((HttpStatusCode.OK, HttpStatusCode.Forbidden), ((await own.GetAsync($"/api/admin/cadres/{a}/lrmx")).StatusCode, (await own.GetAsync($"/api/admin/cadres/{b}/lrmx")).StatusCode));
         async Task<int[]> Seen() => (await own.GetFromJsonAsync<JsonElement>($"/api/meetings/{m}/cadres")).EnumerateArray().Select(x => x.GetProperty("id").GetInt32()).ToArray();
         Assert.Equal(new[] { a }, await Seen());
 

@@ -171,6 +171,9 @@ public class MaterialTests(AppFixture f)
 
         Assert.True((await (await f.Admin.DeleteAsync($"/api/admin/docs/{id}")).Json()).GetProperty("ok").GetBoolean());
         Assert.Equal(HttpStatusCode.NotFound, (await f.Admin.GetAsync($"/api/admin/appointdocs/{id}/preview")).StatusCode);
+        // uploaded long ago, deleted today: the purge keeps it for its 30 days
+        await AccountTests.DbAsync(f, async db => (await db.AppointDocs.FirstAsync(x => x.Id == id)).UploadedAt = DateTime.Now.AddDays(-40));
+        await Post("/api/admin/recycle/purge-expired", new { });
         var bin = await f.Admin.GetFromJsonAsync<JsonElement>("/api/admin/recycle");
         Assert.Contains(bin.GetProperty("docs").EnumerateArray(), x => I(x, "id") == id);
         Assert.True((await Post($"/api/admin/recycle/doc/{id}/restore", new { })).GetProperty("success").GetBoolean());

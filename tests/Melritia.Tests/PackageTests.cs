@@ -142,6 +142,8 @@ public class PackageTests(AppFixture f)
         var r = await own.PostAsJsonAsync("/api/admin/packages/generate", new { meetingId = m, matOrder = new[] { "t30" }, encrypt = "sm4" });
         Assert.Equal(HttpStatusCode.Forbidden, r.StatusCode);
         Assert.Contains("本处室", (await r.Json()).GetProperty("msg").GetString());
+        var (_, pkgId) = await GeneratedAsync();
+        Assert.Equal(HttpStatusCode.Forbidden, (await own.GetAsync($"/api/admin/packages/by-id/{pkgId}/file")).StatusCode);
         var past = await GenerateAsync(m, expireAt: "2000-01-01 00:00");
         Assert.False(past.GetProperty("ok").GetBoolean());
         Assert.Contains("有效期", past.GetProperty("msg").GetString());

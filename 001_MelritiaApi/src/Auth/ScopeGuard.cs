@@ -34,8 +34,8 @@ public static class ScopeGuard
         if (u is null)
             return new Scope(false, null, true, "unknown");
 
-        // An empty or whitespace DataScope means full access across all departments.
-        var raw = string.IsNullOrWhiteSpace(u.DataScope) ? AllOfAll : u.DataScope;
+        // An empty or whitespace DataScope means the user's own department only.
+        var raw = string.IsNullOrWhiteSpace(u.DataScope) ? OwnDept : u.DataScope;
         // The read-only value also starts with the all-departments text, so it gets IsAll and
         // ReadOnly together.
         var isAll = raw.StartsWith(AllOfAll, StringComparison.Ordinal);

@@ -51,6 +51,8 @@ public static partial class AdminEndpoints
         {
             var c = await db.Cadres.FirstOrDefaultAsync(x => x.Id == cadreId);
             if (c == null) return Results.NotFound(new { success = false, message = "干部不存在" });
+            var s = await ScopeGuard.ResolveAsync(p, db);
+            if (!s.IsAll && c.DeptId != s.DeptId) return Results.Json(new { success = false, message = "「本处室」账号只能下载本处室干部的任免审批表" }, statusCode: 403);
             var resumes = await db.CadreResumes.Where(x => x.CadreId == cadreId).ToListAsync();
             var fams = await db.CadreFamilies.Where(x => x.CadreId == cadreId).ToListAsync();
             var photo = LrmxExporter.LoadPhoto(Path.Combine(env.ContentRootPath, "App_Data"), c.PhotoPath);
@@ -109,7 +111,8 @@ public static partial class AdminEndpoints
             if (!string.IsNullOrWhiteSpace(pkg.FilePath))
             {
                 var full = Path.Combine(env.ContentRootPath, pkg.FilePath.Replace('/', Path.DirectorySeparatorChar));
-                try { if (File.Exists(full)) { File.Delete(full); deleted = true; } } catch { /* 文件删失败也置位为已销毁 */ }
+                try { if (File.Exists(full)) { File.Delete(full); deleted = true; } }
+                catch (Exception ex) { return Results.Ok(new { success = false, message = "导出文件删除失败，未置为已销毁：" + ex.Message }); }
             }
             pkg.Status = "destroyed"; await db.SaveChangesAsync();
             await AuditRead(db, p, "销毁数据包", pkg.PkgNo, deleted ? "已删除导出文件并置为已销毁" : "已置为已销毁（导出文件此前不存在）");
@@ -121,9 +124,13 @@ public static partial class AdminEndpoints
         {
             var dir = Path.Combine(env.ContentRootPath, "App_Data", "packages"); Directory.CreateDirectory(dir);
             var tmp = Path.Combine(dir, $"check-{meetingId}-{DateTime.Now:HHmmss}.db");
-            var res = await new PackageExporter(db).ExportAsync(meetingId, tmp, "check");
-            var v = PackageVerifier.Verify(tmp);
-            try { File.Delete(tmp); } catch { }
+            VerifyReport v;
+            try
+            {
+                var res = await new PackageExporter(db).ExportAsync(meetingId, tmp, "check");
+                v = PackageVerifier.Verify(tmp);
+            }
+            finally { try { File.Delete(tmp); } catch { } }
             await AuditRead(db, p, "校验数据包", v.PkgNo ?? "会议#" + meetingId, v.Ok ? "校验通过" : "校验未通过：" + string.Join("；", v.Errors.Take(3)));
             return Results.Ok(new { v.Ok, v.PkgNo, v.MeetingName, v.ExpireAt, v.Watermark, v.MatOrder, counts = new { cadres = v.Cadres, resumes = v.Resumes, families = v.Families, notes = v.Notes, materials = v.Materials, docs = v.Docs, padBound = v.PadBound, pdfFiles = v.PdfFiles, pdfKB = v.PdfBytes / 1024, docFiles = v.DocFiles, docKB = v.DocBytes / 1024, docLines = v.DocLines }, v.MissingTables, v.MissingConfig, v.Errors, v.Bytes });
         }).RequireAuthorization();
@@ -131,6 +138,8 @@ public static partial class AdminEndpoints
         // ---- 已生成数据包下载（按包ID；从「补充与备份」按单包下载 / 从工作包列表）----
         app.MapGet("/api/admin/packages/by-id/{pkgId:int}/file", async (int pkgId, System.Security.Claims.ClaimsPrincipal p, MelritiaDbContext db, IWebHostEnvironment env) =>
         {
+            var s = await ScopeGuard.ResolveAsync(p, db);
+            if (!s.IsAll) return Results.Json(new { success = false, message = "「本处室」账号不能下载数据包（包内含全部上会干部材料）" }, statusCode: 403);
             var pkg = await db.DataPackages.FirstOrDefaultAsync(x => x.Id == pkgId);
             if (pkg == null) return Results.NotFound(new { success = false, message = "数据包不存在" });
             if (pkg.Status == "destroyed") return Results.NotFound(new { success = false, message = "该数据包已销毁，文件不可下载" });

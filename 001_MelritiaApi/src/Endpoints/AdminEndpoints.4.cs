@@ -133,10 +133,10 @@ public static partial class AdminEndpoints
         // date.
         if (!string.IsNullOrWhiteSpace(from) && DateTime.TryParse(from, out var dFrom))
             query = query.Where(x => x.At >= dFrom);
-        // A date with no time part parses to midnight, so entries later on the "to" day are not
-        // matched; an unparseable value drops the filter instead of failing.
+        // The upper bound is exclusive and one day past the parsed date, so a date-only "to" keeps
+        // every entry of that whole day; an unparseable value drops the filter instead of failing.
         if (!string.IsNullOrWhiteSpace(to) && DateTime.TryParse(to, out var dTo))
-            query = query.Where(x => x.At <= dTo);
+            query = query.Where(x => x.At < dTo.AddDays(1));
         return query;
     }
 }

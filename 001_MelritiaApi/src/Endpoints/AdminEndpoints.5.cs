@@ -75,8 +75,8 @@ public static partial class AdminEndpoints
                 db.PackageItems.Add(new PackageItem { PackageId = pkg.Id, MaterialType = mt, Enabled = req.matOrder.Contains(mt) ? 1 : 0, Sort = ++sort });
             if (req.padNos is { Count: > 0 })
             {
-                // Unknown pad numbers are dropped silently, yet toPads in the reply still counts
-                // every requested number.
+                // Unknown pad numbers are dropped silently; toPads in the reply counts only the pads
+                // assigned here.
                 var pads = await db.PadDevices.Where(x => req.padNos.Contains(x.PadNo)).ToListAsync();
                 foreach (var pad in pads) db.PackageDevices.Add(new PackageDevice { PackageId = pkg.Id, PadId = pad.Id });
             }
@@ -96,7 +96,7 @@ public static partial class AdminEndpoints
             await AdminEndpoints.AuditRead(db, p, "生成数据包", pkgNo, $"{fileName}（{er.Bytes / 1024} KB，{er.Cadres} 人，有效期 {expireAt?.ToString(DateFmt)}）");
             // Size in the message is whole KB by integer division, e.g. 1536 bytes shows 1 KB,
             // while sizeText shows 1.5 KB.
-            return Results.Ok(new { ok = true, pkgNo, size = er.Bytes, sizeText = (er.Bytes / 1024.0).ToString("F1") + " KB", cadres = er.Cadres, expireAt = expireAt?.ToString(DateFmt) ?? "", toPads = req.padNos?.Count ?? 0, msg = $"已生成 {pkgNo}（{er.Bytes / 1024} KB，{er.Cadres} 人），可在列表右侧下载" });
+            return Results.Ok(new { ok = true, pkgNo, size = er.Bytes, sizeText = (er.Bytes / 1024.0).ToString("F1") + " KB", cadres = er.Cadres, expireAt = expireAt?.ToString(DateFmt) ?? "", toPads = await db.PackageDevices.CountAsync(x => x.PackageId == pkg.Id), msg = $"已生成 {pkgNo}（{er.Bytes / 1024} KB，{er.Cadres} 人），可在列表右侧下载" });
         }
         catch (Exception ex) { return Results.Problem($"生成数据包失败：{ex.Message}"); }
     }

@@ -177,7 +177,7 @@ public static partial class AdminEndpoints
             var coveredIds = links.Select(x => x.CadreId).Distinct().ToHashSet();
 
             var t30Ids = await db.Materials
-                .Where(m => m.MeetingId == cur.Id && m.CadreId != null && m.Type == "t30")
+                .Where(m => m.MeetingId == cur.Id && m.CadreId != null && m.Type == "t30" && m.IsDeleted == 0)
                 .Select(m => m.CadreId!.Value)
                 .Distinct()
                 .ToListAsync();
@@ -282,8 +282,9 @@ public static partial class AdminEndpoints
                 lastOnline = d.LastOnline?.ToString(TimeFmt) ?? "",
             }).ToList();
 
-            // 账号权限（sys_user/sys_role/sys_user_role）
-            var users = await db.SysUsers.OrderBy(x => x.Id).ToListAsync();
+            // 账号权限（sys_user/sys_role/sys_user_role）：账号与审计只给两级管理员
+            var sysAdmin = p.IsInRole("BoardAdmin") || p.IsInRole("CommitteeAdmin");
+            var users = sysAdmin ? await db.SysUsers.OrderBy(x => x.Id).ToListAsync() : new List<SysUser>();
             var userItems = users.Select(u => (object)new
             {
                 id = u.Id,
@@ -295,7 +296,7 @@ public static partial class AdminEndpoints
             var urs = await db.SysUserRoles.ToListAsync();
             var roleName = roles.ToDictionary(x => x.Id, x => x.Name);
             // 审计（audit_log 两切片）
-            var loginLogs = await db.AuditLogs.Where(x => x.Action == "login").OrderByDescending(x => x.At).ToListAsync();
+            var loginLogs = sysAdmin ? await db.AuditLogs.Where(x => x.Action == "login").OrderByDescending(x => x.At).ToListAsync() : new List<AuditLog>();
             var loginItems = loginLogs.Select(l => (object)new
             {
                 time = l.At.ToString(TimeFmt),
@@ -305,7 +306,7 @@ public static partial class AdminEndpoints
                 device = l.Device ?? "",
                 result = l.Success == 1 ? "成功" : "失败" + (string.IsNullOrEmpty(l.Detail) ? "" : "（" + l.Detail + "）"),
             }).ToList();
-            var opLogs = await db.AuditLogs.Where(x => x.Action != "login").OrderByDescending(x => x.At).Take(200).ToListAsync();
+            var opLogs = sysAdmin ? await db.AuditLogs.Where(x => x.Action != "login").OrderByDescending(x => x.At).Take(200).ToListAsync() : new List<AuditLog>();
             var opItems = opLogs.Select(l => (object)new
             {
                 time = l.At.ToString(TimeFmt),
@@ -342,6 +343,8 @@ public static partial class AdminEndpoints
                 .Where(c => db.Cadres.Any(o => o.Id != c.Id && o.Name == c.Name))
                 .Select(c => new { c.Id, c.Name, c.Birth, c.DeptId, c.CurrentPost })
                 .ToListAsync();
+            if (!scope.IsAll)
+                dupRows = dupRows.Where(c => c.DeptId != null && scope.DeptIds.Contains(c.DeptId.Value)).ToList();
             var dupGroups = dupRows
                 .GroupBy(c => c.Name)
                 .Where(g => g.Count() > 1)
@@ -411,7 +414,7 @@ public static partial class AdminEndpoints
                 {
                     candidates = candidates.Count,
                     materials = mats.Count,
-                    docs = mcByMeeting.GetValueOrDefault(cur.Id, 0),
+                    docs = docs2.Count,
                 },
                 activeMid = cur.Id,
             });

@@ -168,7 +168,7 @@ public static class AuthEndpoints
             success = true,
             account = p.FindFirst(ClaimTypes.NameIdentifier)?.Value,
             name = p.FindFirst(ClaimTypes.Name)?.Value,
-            role = p.FindFirst(ClaimTypes.Role)?.Value,
+            role = string.Join("、", p.FindAll(ClaimTypes.Role).Select(c => c.Value)),
             dept = p.FindFirst("dept")?.Value
         })).RequireAuthorization();
 
@@ -223,7 +223,7 @@ public static class AuthEndpoints
 
     private static string IssueToken(int uid, string acc, string name, string roles, string dept, int tokenVersion, IConfiguration cfg)
     {
-        var key = cfg["Melritia:JwtKey"] ?? "JWT-SIGNING-KEY-PLACEHOLDER-CHANGE-ME-32B!!";
+        var key = cfg["Melritia:JwtKey"] ?? throw new InvalidOperationException("Melritia:JwtKey 未配置");
         var issuer = cfg["Melritia:JwtIssuer"] ?? "melritia";
         // Lifetime defaults to 480 minutes when the setting is missing or not an integer.
         var expire = int.TryParse(cfg["Melritia:JwtExpireMinutes"], out var m) ? m : 480;
@@ -231,11 +231,12 @@ public static class AuthEndpoints
         {
             new(ClaimTypes.NameIdentifier, acc),
             new(ClaimTypes.Name, name),
-            new(ClaimTypes.Role, roles),
             new("dept", dept),
             new("uid", uid.ToString()),
             new("tv", tokenVersion.ToString())   // 令牌版本，用于改口令/强制下线后使旧 token 失效
         };
+        // 每个角色一条声明，IsInRole / RequireRole 才能认出其中任一角色
+        claims.AddRange(roles.Split('、').Select(r => new Claim(ClaimTypes.Role, r)));
         var creds = new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)), SecurityAlgorithms.HmacSha256);
         // The same value is used as both issuer and audience.
         var token = new JwtSecurityToken(issuer, issuer, claims, expires: DateTime.Now.AddMinutes(expire), signingCredentials: creds);

@@ -282,7 +282,7 @@ public static class MaterialEndpoints
 
         app.MapDelete("/api/admin/materials/{id:int}", async (int id, System.Security.Claims.ClaimsPrincipal p, MelritiaDbContext db, IWebHostEnvironment env) =>
         {
-            var m = await db.Materials.FirstOrDefaultAsync(x=>x.Id==id);
+            var m = await db.Materials.FirstOrDefaultAsync(x=>x.Id==id && x.IsDeleted==0);
             if (m is null) return Results.Ok(new { ok=false, error="材料不存在" });
             var meeting = await db.Meetings.AsNoTracking().FirstOrDefaultAsync(x => x.Id == m.MeetingId);
             if (meeting is not null && MeetingGuard.CheckWritable(meeting) is { } writeError)

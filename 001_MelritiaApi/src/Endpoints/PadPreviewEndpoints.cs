@@ -25,7 +25,7 @@ public static class PadPreviewEndpoints
                 var ctx = new PadCtx { meetingId = meetingId };
                 // Null or unknown meetingId leaves meet null; the render still runs and the file
                 // name gets an empty serial.
-                ctx.meet = await db.Meetings.AsNoTracking().FirstOrDefaultAsync(m => m.IsDelete != 1 && m.Id == meetingId);
+                ctx.meet = await db.Meetings.AsNoTracking().FirstOrDefaultAsync(m => m.IsDeleted != 1 && m.Id == meetingId);
                 // 若会议无选人，则以 org_look_cadre 中的干部纳入预览。
                 if (meetingId != null)
                 {

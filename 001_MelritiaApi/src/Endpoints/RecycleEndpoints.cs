@@ -30,14 +30,14 @@ public static class RecycleEndpoints
                 }).ToListAsync();
 
             var docs = await db.AppointDocs.Where(x => x.IsDeleted == 1)
-                .OrderByDescending(x => x.UploadedAt).Take(200)
+                .OrderByDescending(x => x.DeletedAt).Take(200)
                 .Select(x => new
                 {
                     id = x.Id,
                     title = x.Title ?? ("文稿 #" + x.Id),
                     sub = "文号 " + (x.DocNo ?? "—") + " · " + x.Pages + " 页",
                     by  = x.UploadedBy ?? "",
-                    deletedAt = x.UploadedAt == null ? "" : x.UploadedAt.Value.ToString("yyyy-MM-dd HH:mm")
+                    deletedAt = x.DeletedAt == null ? "" : x.DeletedAt.Value.ToString("yyyy-MM-dd HH:mm")
                 }).ToListAsync();
 
             var mats = await db.Materials.Where(x => x.IsDeleted == 1)
@@ -53,7 +53,7 @@ public static class RecycleEndpoints
 
             // 即将超 30 天被清理的数量
             var expMeetings = await db.Meetings.CountAsync(x => x.IsDeleted == 1 && x.UpdatedAt < cut);
-            var expDocs = await db.AppointDocs.CountAsync(x => x.IsDeleted == 1 && x.UploadedAt != null && x.UploadedAt < cut);
+            var expDocs = await db.AppointDocs.CountAsync(x => x.IsDeleted == 1 && x.DeletedAt != null && x.DeletedAt < cut);
             var expMats = await db.Materials.CountAsync(x => x.IsDeleted == 1 && x.DeletedAt != null && x.DeletedAt < cut);
 
             return Results.Ok(new
@@ -87,7 +87,7 @@ public static class RecycleEndpoints
                 {
                     var d = await db.AppointDocs.FirstOrDefaultAsync(x => x.Id == id && x.IsDeleted == 1);
                     if (d == null) return Results.Ok(new { success = false, message = "回收站里没有这份任免文件" });
-                    d.IsDeleted = 0;
+                    d.IsDeleted = 0; d.DeletedAt = null;
                     await db.SaveChangesAsync();
                     await Audit(db, p, "回收站-恢复任免文件", d.Title ?? ("#" + d.Id), d.DocNo);
                     return Results.Ok(new { success = true, message = "任免文件已恢复" });
@@ -116,7 +116,8 @@ public static class RecycleEndpoints
                                     m.FilePath = Path.GetRelativePath(Path.Combine(env.ContentRootPath, "App_Data"), origAbs).Replace('\\','/');
                             }
                         }
-                        catch { /* 文件丢失就只恢复记录 */ }
+                        // 文件不在就只恢复记录；搬不回来则不恢复，免得丢掉回收站里的文件位置
+                        catch (Exception ex) { return Results.Ok(new { success = false, message = "材料文件搬回失败：" + ex.Message }); }
                     }
 
                     m.IsDeleted = 0;
@@ -229,9 +230,14 @@ public static class RecycleEndpoints
                 db.Materials.Remove(m); n++;
             }
 
-            var docs = await db.AppointDocs.Where(x => x.IsDeleted == 1 && x.UploadedAt != null && x.UploadedAt < cut).ToListAsync();
+            var docs = await db.AppointDocs.Where(x => x.IsDeleted == 1 && x.DeletedAt != null && x.DeletedAt < cut).ToListAsync();
             foreach (var d in docs)
             {
+                if (!string.IsNullOrEmpty(d.FilePath))
+                {
+                    var abs = Path.Combine(env.ContentRootPath, "App_Data", d.FilePath);
+                    try { if (File.Exists(abs)) File.Delete(abs); } catch { }
+                }
                 var sub = await db.AppointDocCadres.Where(x => x.DocId == d.Id).ToListAsync();
                 foreach (var s in sub) db.AppointDocCadres.Remove(s);
                 db.AppointDocs.Remove(d); n++;

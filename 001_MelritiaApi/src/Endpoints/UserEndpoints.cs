@@ -21,6 +21,9 @@ public static class UserEndpoints
     /// <summary>新建账号时口令默认值（调用方没给就用它）。</summary>
     private const string DefaultPassword = "Hd@2026";
 
+    /// <summary>账号管理只给系统管理员（admin 角色的名称，即令牌里的角色声明）。</summary>
+    private const string AdminRole = "系统管理员";
+
     // ============================ 路由入口 ============================
     public static void MapUserEndpoints(this WebApplication app)
     {
@@ -72,7 +75,7 @@ public static class UserEndpoints
                 await Audit(db, p, "新增账号", acc, $"{name} / 角色={role.Name} / 初始口令已设置");
                 return Results.Ok(new { ok = true, id = u.Id, msg = "账号已创建" });
             })
-            .RequireAuthorization();
+            .RequireAuthorization(x => x.RequireRole(AdminRole));
 
         // ---------- 编辑账号（改姓名 / 角色 / 状态） ----------
         app.MapPut("/api/admin/users/{acc}", async (string acc, UserUpdateReq req, ClaimsPrincipal p,
@@ -121,7 +124,7 @@ public static class UserEndpoints
                     $"{u.RealName} / 角色={(await FindRole(db, req.role))?.Name ?? "不变"} / 状态={(u.Enabled == 1 ? "启用" : "停用")}{(disable ? "（已强制下线）" : "")}");
                 return Results.Ok(new { ok = true, msg = "账号已保存" });
             })
-            .RequireAuthorization();
+            .RequireAuthorization(x => x.RequireRole(AdminRole));
 
         // ---------- 重置口令 ----------
         app.MapPost("/api/admin/users/{acc}/reset-password", async (string acc, UserPwdReq req,
@@ -147,7 +150,7 @@ public static class UserEndpoints
                 await Audit(db, p, "重置口令", acc, $"{u.RealName}（已强制下线，旧令牌失效）");
                 return Results.Ok(new { ok = true, msg = "口令已重置", password = pwd });
             })
-            .RequireAuthorization();
+            .RequireAuthorization(x => x.RequireRole(AdminRole));
 
         // ---------- 删除账号 ----------
         app.MapDelete("/api/admin/users/{acc}", async (string acc, ClaimsPrincipal p,
@@ -172,7 +175,7 @@ public static class UserEndpoints
                 await Audit(db, p, "删除账号", acc, u.RealName);
                 return Results.Ok(new { ok = true, msg = "账号已删除" });
             })
-            .RequireAuthorization();
+            .RequireAuthorization(x => x.RequireRole(AdminRole));
     }
 
     // ============================ 辅助 ============================

@@ -42,7 +42,7 @@ public static class WriteEndpoints
             {
                 Type = req.type, SessionNo = req.sessionNo, Name = req.name.Trim(), HeldAt = req.heldAt,
                 Place = req.place, Host = req.host, Secret = string.IsNullOrWhiteSpace(req.secret) ? "机密" : req.secret,
-                SecretStars = StarsFor(req.secret), PwdLevel = string.IsNullOrWhiteSpace(req.pwdLevel) ? "B级" : req.pwdLevel,
+                SecretStars = StarsFor(string.IsNullOrWhiteSpace(req.secret) ? "机密" : req.secret), PwdLevel = string.IsNullOrWhiteSpace(req.pwdLevel) ? "B级" : req.pwdLevel,
                 Status = "draft", BatchNo = req.batchNo, CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now
             };
             db.Meetings.Add(m);
@@ -67,9 +67,16 @@ public static class WriteEndpoints
                     return Results.Ok(new { ok = false, message = "会议名称已存在" });
                 m.Name = newName;
             }
-            // On edit, a session number is not range-checked and not rechecked for uniqueness
-            // within its type.
-            if (req.sessionNo != null) m.SessionNo = req.sessionNo;
+            // On edit, a session number gets the checks of create: positive, and unique within the
+            // meeting's (new) type.
+            if (req.sessionNo != null)
+            {
+                if (req.sessionNo <= 0) return Results.Ok(new { ok = false, message = "届次号必须是大于 0 的整数" });
+                var ty = !string.IsNullOrWhiteSpace(req.type) && Domain.MeetingType.All.Contains(req.type) ? req.type : m.Type;
+                if (await db.Meetings.AnyAsync(x => x.IsDeleted == 0 && x.Type == ty && x.SessionNo == req.sessionNo && x.Id != id))
+                    return Results.Ok(new { ok = false, message = $"该类型下已有第 {req.sessionNo} 次会议，请核对届次号" });
+                m.SessionNo = req.sessionNo;
+            }
             if (req.heldAt != null) m.HeldAt = req.heldAt;
             if (req.place != null) m.Place = req.place;
             if (req.host != null) m.Host = req.host;
@@ -324,7 +331,7 @@ public static class WriteEndpoints
         {
             var d = await db.AppointDocs.FirstOrDefaultAsync(x => x.Id == id && x.IsDeleted == 0);
             if (d is null) return Results.Ok(new { ok = false, message = "任免文件不存在或已删除" });
-            d.IsDeleted = 1;
+            d.IsDeleted = 1; d.DeletedAt = DateTime.Now;
             await db.SaveChangesAsync();
             await Audit(db, p, "删除任免文件", d.Title ?? ("文稿 " + d.Id), $"文号={d.DocNo} 处室={d.DeptId}");
             return Results.Ok(new { ok = true, message = "任免文件已删除（可在回收站恢复）" });

@@ -176,6 +176,7 @@ public class AppointDoc
     public DateTime? UploadedAt { get; set; }
     public string? Status { get; set; }
     public int IsDeleted { get; set; }
+    public DateTime? DeletedAt { get; set; }
     public DateTime CreatedAt { get; set; }
 }
 

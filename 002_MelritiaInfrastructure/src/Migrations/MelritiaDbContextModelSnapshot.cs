@@ -33,6 +33,9 @@ namespace Melritia.Infrastructure.Migrations
                     b.Property<DateTime>("CreatedAt")
                         .HasColumnType("datetime(6)");
 
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("datetime(6)");
+
                     b.Property<int?>("DeptId")
                         .HasColumnType("int");
 
