@@ -177,7 +177,8 @@ if (app.Configuration.GetValue<bool>("Melritia:EnableSwagger"))
     app.UseSwaggerUI();
 }
 
-// 接口访问日志：写到 App_Data\logs\yyyyMMdd.log（排查问题用）
+// 接口访问日志：写到 App_Data\logs\yyyyMMdd.log（排查问题用）；同一时刻只有一个请求追加，免得文件被占用丢行
+var accessLogLock = new SemaphoreSlim(1, 1);
 app.Use(async (ctx, next) =>
 {
     var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -204,7 +205,9 @@ app.Use(async (ctx, next) =>
             var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}\t{ctx.Request.Method}\t{ctx.Request.Path}{query}\t{ctx.Response.StatusCode}\t{sw.ElapsedMilliseconds}ms\t{uid}\t{ctx.Connection.RemoteIpAddress?.ToString() ?? "-"}\n";
             // One file per local calendar day; write errors are swallowed so logging can never
             // fail a request that already ran.
-            await File.AppendAllTextAsync(Path.Combine(dir, $"{DateTime.Now:yyyyMMdd}.log"), line);
+            await accessLogLock.WaitAsync();
+            try { await File.AppendAllTextAsync(Path.Combine(dir, $"{DateTime.Now:yyyyMMdd}.log"), line); }
+            finally { accessLogLock.Release(); }
         }
         catch
         {
