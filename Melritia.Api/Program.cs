@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Melritia.Api;
 using Melritia.Api.Auth;
-using Melritia.Api.Compat;
 using Melritia.Api.Endpoints;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Diagnostics;
@@ -32,7 +31,7 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 // built-in local default.
 var connStr = Environment.GetEnvironmentVariable("MELRITIA_MYSQL")
     ?? builder.Configuration.GetConnectionString("MySql")
-    ?? "server=127.0.0.1;port=3307;database=melritia;user=melritia;password='';CharSet=utf8mb4;SslMode=None;AllowPublicKeyRetrieval=true;ConnectionTimeout=10;DefaultCommandTimeout=30;MinimumPoolSize=2;MaximumPoolSize=40;ConnectionIdleTimeout=60;ConnectionLifeTime=300";
+    ?? DbConfig.DefaultMySql;
 
 // ===== 签名密钥：优先用数据库 SysConfig 中持久化的版本，没有就首启随机生成并写入 =====
 // 数据库不可达时才退到配置项 Melritia:JwtKey，再退到本次进程随机生成的密钥。
@@ -131,7 +130,7 @@ builder.Services.Configure<FormOptions>(o =>
 builder.Services.AddDbContext<MelritiaDbContext>(opt => opt.UseMySql(connStr, DbConfig.ServerVersion), ServiceLifetime.Scoped, ServiceLifetime.Scoped);
 builder.Services.AddMemoryCache();
 builder.Services.AddControllers();
-builder.Services.ConfigureHttpJson(o =>
+builder.Services.ConfigureHttpJsonOptions(o =>
 {
     o.SerializerOptions.Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(System.Text.Unicode.UnicodeRanges.All);
 });
@@ -193,16 +192,16 @@ app.Use(async (ctx, next) =>
         {
             var dir = Path.Combine(app.Environment.ContentRootPath, "App_Data", "logs");
             Directory.CreateDirectory(dir);
-            // The uid is whatever the nameidentifier claim holds, or "-" when the request carries
+            // The account is whatever the nameidentifier claim holds, or "-" when the request carries
             // no authenticated user.
-            var uid = ctx.User?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ?? "-";
+            var account = ctx.User?.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? "-";
             // The access_token value is masked as *** so the log never holds a usable JWT; the
             // query is rebuilt only when that key is present.
             var query = ctx.Request.Query.ContainsKey("access_token")
                 ? QueryString.Create(ctx.Request.Query.Select(kv => new KeyValuePair<string, StringValues>(kv.Key,
                     string.Equals(kv.Key, "access_token", StringComparison.OrdinalIgnoreCase) ? new StringValues("***") : kv.Value))).Value
                 : ctx.Request.QueryString.Value;
-            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}\t{ctx.Request.Method}\t{ctx.Request.Path}{query}\t{ctx.Response.StatusCode}\t{sw.ElapsedMilliseconds}ms\t{uid}\t{ctx.Connection.RemoteIpAddress?.ToString() ?? "-"}\n";
+            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}\t{ctx.Request.Method}\t{ctx.Request.Path}{query}\t{ctx.Response.StatusCode}\t{sw.ElapsedMilliseconds}ms\t{account}\t{ctx.Connection.RemoteIpAddress?.ToString() ?? "-"}\n";
             // One file per local calendar day; write errors are swallowed so logging can never
             // fail a request that already ran.
             await accessLogLock.WaitAsync();
@@ -312,7 +311,7 @@ app.Use(async (ctx, next) =>
         && (ctx.User.Identity?.IsAuthenticated ?? false))
     {
         var db  = ctx.RequestServices.GetRequiredService<MelritiaDbContext>();
-        var acc = ctx.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var acc = ctx.User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         // The lookup goes by account name taken from the nameidentifier claim; if that claim is
         // missing, acc is null, no row matches, ds stays null and the write is allowed.
         var ds  = await db.SysUsers.AsNoTracking().Where(x => x.Account == acc).Select(x => x.DataScope).FirstOrDefaultAsync();
@@ -373,8 +372,8 @@ app.MapGet("/api/health", async (MelritiaDbContext db) =>
             // The sample check passes when there are no cadres yet; otherwise the first name must
             // be 2 to 4 CJK characters, which shows whether Chinese text came through the
             // connection charset intact.
-            var is2Chinese = string.IsNullOrEmpty(firstName) || System.Text.RegularExpressions.Regex.IsMatch(firstName, @"^[\u4e00-\u9fa5]{2,4}$");
-            return Results.Ok(new { ok = true, version = ver, charset = cs, collation = col, badTables, counts = new { depts, meetings, cadres }, nameCheckPass = is2Chinese, sampleFirstName = firstName });
+            var nameCheckPass = string.IsNullOrEmpty(firstName) || System.Text.RegularExpressions.Regex.IsMatch(firstName, @"^[\u4e00-\u9fa5]{2,4}$");
+            return Results.Ok(new { ok = true, version = ver, charset = cs, collation = col, badTables, counts = new { depts, meetings, cadres }, nameCheckPass, sampleFirstName = firstName });
         }
     }
     catch (Exception e)
@@ -497,7 +496,7 @@ if (args.Any(a => string.Equals(a, "--reset-admin", StringComparison.OrdinalIgno
     // The alphabet has 56 symbols and leaves out easily confused ones such as I, O, l, 0 and 1;
     // eight picks through RandomNumberGenerator follow the fixed prefix.
     for (var i = 0; i < 8; i++) newPwd += "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789"[RandomNumberGenerator.GetInt32("ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789".Length)];
-    var (h, s) = PasswordHasher.Hash(newPwd, 60000);
+    var (h, s) = PasswordHasher.Hash(newPwd, PasswordHasher.DefaultIterations);
     adm.PwdHash = h; adm.PwdSalt = s; adm.PwdUpdatedAt = DateTime.Now;
     adm.Enabled = 1; adm.FailCount = 0; adm.LockedUntil = null;
     // Raising TokenVersion makes OnTokenValidated reject every token issued earlier for this
@@ -581,7 +580,7 @@ using (var scope = app.Services.CreateScope())
             initPwd = "Melritia@";
             for (var i = 0; i < 8; i++) initPwd += "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789"[RandomNumberGenerator.GetInt32("ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789".Length)];
         }
-        var (h, s) = PasswordHasher.Hash(initPwd, 60000);
+        var (h, s) = PasswordHasher.Hash(initPwd, PasswordHasher.DefaultIterations);
         var rootRole = await db.SysRoles.FirstOrDefaultAsync(r => r.Code == "admin");
         var adm = new SysUser
         {
@@ -589,7 +588,7 @@ using (var scope = app.Services.CreateScope())
             RealName = "系统管理员",
             PwdHash = h, PwdSalt = s, PwdUpdatedAt = DateTime.Now,
             Enabled = 1,
-            DataScope = "全部处室",
+            DataScope = ScopeGuard.AllDepts,
             CreatedAt = DateTime.Now,
         };
         db.SysUsers.Add(adm);

@@ -4,7 +4,7 @@ using Melritia.Domain.Entities;
 namespace Melritia.Api.Auth;
 
 /// <summary>
-/// 会议状态流转守卫：后端强制执行「归档后不可写」（→ NFR-003/006）
+/// 会议状态流转守卫：后端强制执行「归档后不可写」
 /// </summary>
 public static class MeetingGuard
 {
@@ -31,14 +31,13 @@ public static class MeetingGuard
         // Status is compared case-sensitively, so an unknown or differently cased value falls
         // through to the generic refusal.
         if (Writable.Contains(m.Status)) return null;
-        var label = m.Status switch
+        // Null means writable; any non-null string is a refusal message shown to the user.
+        return m.Status switch
         {
             "registered" => "会议结果已登记，材料与表决不允许再修改（如需修改请先将状态撤回为「会议召开中」）",
             "archived" => "会议已归档，不允许修改（如需修改请先「撤回归档」）",
             _ => $"会议当前状态（{MeetingStatus.Label(m.Status)}）不允许修改",
         };
-        // Null means writable; any non-null string is a refusal message shown to the user.
-        return label;
     }
 
     /// <summary>是否允许把当前状态 from 变更为 to（仅相邻状态）。</summary>

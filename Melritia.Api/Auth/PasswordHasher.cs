@@ -4,7 +4,7 @@ using System.Text;
 namespace Melritia.Api.Auth;
 
 /// <summary>
-/// 口令哈希：PBKDF2-SHA256（→ NFR-003，口令随机盐 + 不可逆）
+/// 口令哈希：PBKDF2-SHA256（口令随机盐 + 不可逆）
 /// 格式：iterations$saltHex$hashHex。
 /// </summary>
 public static class PasswordHasher
@@ -44,17 +44,7 @@ public static class PasswordHasher
         catch { return false; }
         // Derives as many bytes as the stored hash holds, so hashes of other lengths still verify.
         var h = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), saltBytes, iter, HashAlgorithmName.SHA256, expected.Length);
-        return CryptographicallyEquals(h, expected);
-    }
-
-    private static bool CryptographicallyEquals(byte[] a, byte[] b)
-    {
-        // Only the length can end the loop early; every byte is compared, so timing does not show
-        // where a mismatch occurs.
-        if (a.Length != b.Length) return false;
-        var r = 0;
-        for (var i = 0; i < a.Length; i++) r |= a[i] ^ b[i];
-        return r == 0;
+        return CryptographicOperations.FixedTimeEquals(h, expected);
     }
 
     /// <summary>强口令规则：长度 ≥8 且含大写、小写、数字、符号；返回失败则附带原因。</summary>

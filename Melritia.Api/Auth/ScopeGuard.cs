@@ -6,12 +6,12 @@ using Melritia.Infrastructure;
 namespace Melritia.Api.Auth;
 
 /// <summary>
-/// 权限守卫：把「全部处室 / 本处室 / 只读」规则切入写路由（→ FR-010、AC-009、NFR-003）
+/// 权限守卫：把「全部处室 / 本处室 / 只读」规则切入写路由
 /// 参数：p / db —— 请求中的 ClaimsPrincipal 与数据库上下文。
 /// </summary>
 public static class ScopeGuard
 {
-    public const string AllOfAll = "全部处室";
+    public const string AllDepts = "全部处室";
     public const string OwnDept = "本处室";
     public const string AllReadOnly = "全部处室（只读）";
 
@@ -38,7 +38,7 @@ public static class ScopeGuard
         var raw = string.IsNullOrWhiteSpace(u.DataScope) ? OwnDept : u.DataScope;
         // The read-only value also starts with the all-departments text, so it gets IsAll and
         // ReadOnly together.
-        var isAll = raw.StartsWith(AllOfAll, StringComparison.Ordinal);
+        var isAll = raw.StartsWith(AllDepts, StringComparison.Ordinal);
         // Any value containing "只读" is read-only, whatever its scope.
         var ro = raw.Contains("只读", StringComparison.Ordinal);
         return new Scope(isAll, u.DeptId, ro, raw);

@@ -109,7 +109,7 @@ public static partial class AdminEndpoints
         scope.IsAll = s.IsAll; scope.ReadOnly = s.ReadOnly;
         var d = s.IsAll || s.DeptId == null ? null : await db.Depts.FirstOrDefaultAsync(x => x.Id == s.DeptId);
         scope.DeptCode = s.IsAll ? "all" : d?.Code ?? "";
-        scope.DeptName = s.IsAll ? ScopeGuard.AllOfAll : d?.Name ?? "";
+        scope.DeptName = s.IsAll ? ScopeGuard.AllDepts : d?.Name ?? "";
     }
 
     /// <summary>审计详情里的「键=值」对（以空格分隔，如「类型=buwu 届次=192」）。</summary>

@@ -26,7 +26,7 @@ public static partial class AdminEndpoints
             if (!scope.CanWrite) return ScopeGuard.ReadOnlyDenied();
             var meeting = await db.Meetings.FirstOrDefaultAsync(x => x.Id == req.meetingId && x.IsDeleted == 0);
             if (meeting is null) return Results.Ok(new { ok = false, msg = "会议不存在" });
-            // SM-2：出包前先校验会期状态机（已锁期拒绝出包，避免锁期后材料漂移）
+            // 出包前先校验会期状态机（已锁期拒绝出包，避免锁期后材料漂移）
             var lockMsg = MeetingGuard.CheckWritable(meeting);
             if (lockMsg != null) return Results.Json(new { ok = false, msg = lockMsg }, statusCode: 409);
             // 服务端校验：至少选 1 种材料、材料类型必须属于已知集合、加密方式已支持

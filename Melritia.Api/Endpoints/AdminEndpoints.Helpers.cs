@@ -20,9 +20,9 @@ public static partial class AdminEndpoints
         if (DateTime.TryParse(to, out var t)) b = b.Where(x => x.At < t.AddDays(1));
         return b;
     }
-    // ⭐-②：审计CSV转义
+    // 审计CSV转义
     private static string Csv(string? v) { var s = (v ?? "").Replace("\"", "\"\""); return s.Contains(',') || s.Contains('\n') || s.Contains('\r') || s.Contains('"') ? "\"" + s + "\"" : s; }
-    // ⭐-③：导出留存上限
+    // 导出留存上限
     private static void PruneOldExports(string dir, int keep)
     {
         try
@@ -32,7 +32,7 @@ public static partial class AdminEndpoints
             var files = new DirectoryInfo(dir).GetFiles("*.*").OrderByDescending(f => f.LastWriteTimeUtc).Skip(keep).ToList();
             foreach (var f in files)
             {
-                // ⭐-：覆写清零
+                // 覆写清零
                 try
                 {
                     var len = f.Length;
@@ -55,7 +55,7 @@ public static partial class AdminEndpoints
         }
         catch { }
     }
-    // ⭐-②：导出/查看类端点记录留痕
+    // 导出/查看类端点记录留痕
     private static async Task AuditRead(MelritiaDbContext db, ClaimsPrincipal p, string action, string target, string detail)
     {
         // A missing or non-numeric "uid" claim is stored as a null user id rather than throwing.

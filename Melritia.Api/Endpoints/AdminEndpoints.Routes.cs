@@ -95,7 +95,7 @@ public static partial class AdminEndpoints
             return Results.Ok(new { success = true, message = "已保存 · 下次导出数据包即生效" });
         }).RequireAuthorization();
 
-        // ---- 生成数据包（单场会议，见 AdminEndpoints.5 的 GeneratePkg）----
+        // ---- 生成数据包（单场会议，见 AdminEndpoints.GeneratePackage 的 GeneratePkg）----
         app.MapPost("/api/admin/packages/generate", GeneratePkg).RequireAuthorization();
 
         // ---- 销毁数据包 ----
@@ -127,7 +127,7 @@ public static partial class AdminEndpoints
             VerifyReport v;
             try
             {
-                var res = await new PackageExporter(db).ExportAsync(meetingId, tmp, "check");
+                await new PackageExporter(db).ExportAsync(meetingId, tmp, "check");
                 v = PackageVerifier.Verify(tmp);
             }
             finally { try { File.Delete(tmp); } catch { } }
@@ -157,8 +157,8 @@ public static partial class AdminEndpoints
             var full = Path.Combine(env.ContentRootPath, (pkg.FilePath ?? "").Replace('/', Path.DirectorySeparatorChar));
             if (string.IsNullOrWhiteSpace(pkg.FilePath) || !File.Exists(full)) return Results.Ok(new { success = false, message = "包文件不在服务器上（可能已被清理），请重新生成" });
             var enc = await File.ReadAllBytesAsync(full);
-            var hok = PackageCrypto.ReadHeader(enc).Item1;
-            if (!hok) return Results.Ok(new { success = false, message = "包文件头部无效，不是本系统生成的数据包" });
+            var headerOk = PackageCrypto.ReadHeader(enc).encrypted;
+            if (!headerOk) return Results.Ok(new { success = false, message = "包文件头部无效，不是本系统生成的数据包" });
             var key = new PackageExporter(db).MasterKey();
             var tmp = Path.Combine(Path.GetTempPath(), $"chk-{Guid.NewGuid():N}.db");
             VerifyReport v;
@@ -173,7 +173,7 @@ public static partial class AdminEndpoints
             return Results.Ok(new { v.Ok, v.PkgNo, v.MeetingName, v.ExpireAt, v.Watermark, v.MatOrder, counts = new { cadres = v.Cadres, resumes = v.Resumes, families = v.Families, notes = v.Notes, materials = v.Materials, docs = v.Docs, padBound = v.PadBound, pdfFiles = v.PdfFiles, pdfKB = v.PdfBytes / 1024, docFiles = v.DocFiles, docKB = v.DocBytes / 1024, docLines = v.DocLines }, v.MissingTables, v.MissingConfig, v.Errors, v.Bytes, summary = v.Ok ? "校验通过：包内容完整、配置齐全" : "校验未通过：" + string.Join("；", v.Errors.Take(3)) });
         }).RequireAuthorization();
 
-        // ---- 首次登录数据体系引导状态（nk：一期始终走现有流程）----
+        // ---- 首次登录数据体系引导状态 ----
         app.MapGet("/api/admin/bootstrap", async (int? meetingId, System.Security.Claims.ClaimsPrincipal p, MelritiaDbContext db, IWebHostEnvironment env) =>
         {
             var r = await ComputeBootstrapAsync(db, meetingId, env.ContentRootPath);
@@ -194,12 +194,12 @@ public static partial class AdminEndpoints
             {
                 var md = ParseAuditMeta(x.Detail);
                 var uSt = await db.SysUsers.Where(u => u.RealName == x.UserName).Select(u => (int?)u.Enabled).FirstOrDefaultAsync();
-                items.Add(new { id = x.Id, at = x.At.ToString("yyyy-MM-dd HH:mm:ss"), user = x.UserName, role = x.Role, action = x.Action, target = x.Target, detail = x.Detail, ip = x.Ip, device = x.Device, result = x.Success == 1 ? "ok" : "fail", phone = md.TryGetValue("phone", out var ph) ? ph : "—", _uSt = uSt ?? -1, _sr = md.TryGetValue("sr", out var sr) ? sr : (string?)null });
+                items.Add(new { id = x.Id, at = x.At.ToString(TimeFmt), user = x.UserName, role = x.Role, action = x.Action, target = x.Target, detail = x.Detail, ip = x.Ip, device = x.Device, result = x.Success == 1 ? "ok" : "fail", phone = md.TryGetValue("phone", out var ph) ? ph : "—", _uSt = uSt ?? -1, _sr = md.TryGetValue("sr", out var sr) ? sr : null });
             }
             return Results.Ok(new { items, total });
         }).RequireAuthorization();
 
-        // nk 一键导出 CSV（筛选后全量，带UTF-8 BOM）。
+        // 一键导出 CSV（筛选后全量，带UTF-8 BOM）。
         app.MapGet("/api/admin/auditlogs/export", async (string? q, string? action, string? from, string? to, System.Security.Claims.ClaimsPrincipal p, MelritiaDbContext db) =>
         {
             var rows = await BuildAuditQuery(db, q, action, from, to).OrderByDescending(x => x.At).Take(20000).ToListAsync();
@@ -209,11 +209,11 @@ public static partial class AdminEndpoints
                 sb.AppendLine(string.Join(",", Csv(x.At.ToString(TimeFmt)), Csv(x.UserName), Csv(x.Role), Csv(x.Action), Csv(x.Target), Csv(x.Detail), Csv(x.Ip), Csv(x.Device), x.Success == 1 ? "成功" : "失败"));
             var utf8 = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
             var pre = System.Text.Encoding.UTF8.GetPreamble();
-            var bom = new byte[pre.Length + utf8.Length];
-            Buffer.BlockCopy(pre, 0, bom, 0, pre.Length);
-            Buffer.BlockCopy(utf8, 0, bom, pre.Length, utf8.Length);
+            var csvBytes = new byte[pre.Length + utf8.Length];
+            Buffer.BlockCopy(pre, 0, csvBytes, 0, pre.Length);
+            Buffer.BlockCopy(utf8, 0, csvBytes, pre.Length, utf8.Length);
             await AuditRead(db, p, "导出审计日志", $"{rows.Count} 条", $"筛选：{q ?? "-"} / {action ?? "-"} / {from ?? "-"}~{to ?? "-"}");
-            return Results.File(bom, "text/csv; charset=utf-8", "审计日志_" + DateTime.Now.ToString("yyyyMMddHHmm") + ".csv");
+            return Results.File(csvBytes, "text/csv; charset=utf-8", "审计日志_" + DateTime.Now.ToString("yyyyMMddHHmm") + ".csv");
         }).RequireAuthorization();
     }
 }

@@ -186,7 +186,7 @@ public static class AuthEndpoints
             if (histories.Any(h => PasswordHasher.Verify(req.newPassword!, h.PwdHash))) return Results.Ok(new { success = false, message = "新口令不得与最近 3 次使用过的口令相同" });
 
             // Hash and salt are kept on the user, while history stores only the hash.
-            var (hash, salt) = PasswordHasher.Hash(req.newPassword!, 60000);
+            var (hash, salt) = PasswordHasher.Hash(req.newPassword!, PasswordHasher.DefaultIterations);
             u.PwdHash = hash; u.PwdSalt = salt; u.PwdUpdatedAt = DateTime.Now;
             // 改口令后：其他设备登录立即失效（令牌版本 +1，旧 token 校验即失败）
             u.TokenVersion += 1;

@@ -76,7 +76,7 @@ public static class CaptchaEndpoints
         for (var i = 0; i < 3; i++)
         {
             var color = i % 2 == 0 ? "#D8C7A8" : "#C9B99B";
-            sb.Append($"<line x1='{R(0,12)}' y1='{R(4,40)}' x2='{R(120,132)}' y2='{R(4,40)}' stroke='{color}' stroke-width='1.2'/>");
+            sb.Append($"<line x1='{R(0,12)}' y1='{R(4,40)}' x2='{R(120,w)}' y2='{R(4,40)}' stroke='{color}' stroke-width='1.2'/>");
         }
         for (var i = 0; i < 26; i++)
             sb.Append($"<circle cx='{R(2,130)}' cy='{R(2,42)}' r='{D(0.6,1.4):F1}' fill='#BFAE8E' opacity='0.55'/>");

@@ -15,7 +15,7 @@ public static class DocMatchEndpoints
     public static void MapDocMatchEndpoints(this WebApplication app)
     {
         // ---------------------------------------------------------------
-        // ① 任免文件：读原文按姓名匹配
+        // 任免文件：读原文按姓名匹配
         //    返回三类结果，留给前端确认：
         //    · matched    名字唯一对上了的
         //    · ambiguous  同一个名字对上了好几个人（有人同名）
@@ -99,7 +99,7 @@ public static class DocMatchEndpoints
         }).RequireAuthorization();
 
         // ---------------------------------------------------------------
-        // ② 版本预检（只列清单让人改）
+        // 版本预检（只列清单让人改）
         // ---------------------------------------------------------------
         app.MapPost("/api/admin/packages/precheck", async (PrecheckReq req, MelritiaDbContext db, IWebHostEnvironment env) =>
         {
@@ -153,8 +153,8 @@ public static class DocMatchEndpoints
                     issues.Add(new { level = "error", kind = "noMatch", msg = $"{who}：文件里没有出现任何本场上会干部的姓名，可能传错文件" });
                 if (r.UnknownNames.Count > 0)
                     issues.Add(new { level = "warn", kind = "unknownName", msg = $"{who}：文件里出现名单外姓名（{string.Join("、", r.UnknownNames)}），请核对" });
-                foreach (var (nm, pos) in r.Ambiguous)
-                    issues.Add(new { level = "warn", kind = "ambiguous", msg = $"{who}：「{nm}」在名单中有 {pos.Count} 人同名，需在「人员」里人工确认" });
+                foreach (var (name, ids) in r.Ambiguous)
+                    issues.Add(new { level = "warn", kind = "ambiguous", msg = $"{who}：「{name}」在名单中有 {ids.Count} 人同名，需在「人员」里人工确认" });
 
                 var linked = await db.AppointDocCadres.CountAsync(x => x.DocId == d.Id);
                 // The mismatch check runs only when some links exist and the file names someone.
@@ -169,12 +169,12 @@ public static class DocMatchEndpoints
             // 部务会：每个启用的单位都应有任免文件
             if (m.Type == "buwu")
             {
-                var depts2set = await (from d in db.Depts where d.Enabled == 1 orderby d.Sort select d).ToListAsync();
+                var enabledDepts = await (from d in db.Depts where d.Enabled == 1 orderby d.Sort select d).ToListAsync();
                 // Documents without a unit never satisfy a unit. Disabled units are not required
                 // to have a document.
                 var withDoc = docs.Where(d => d.DeptId != null).Select(d => d.DeptId!.Value).ToHashSet();
-                foreach (var mc in depts2set.Where(x => !withDoc.Contains(x.Id)))
-                    issues.Add(new { level = "error", kind = "deptNoDoc", msg = $"{mc.Name}：还没有上传任免文件" });
+                foreach (var dept in enabledDepts.Where(x => !withDoc.Contains(x.Id)))
+                    issues.Add(new { level = "error", kind = "deptNoDoc", msg = $"{dept.Name}：还没有上传任免文件" });
             }
             else if (docs.Count == 0)
                 issues.Add(new { level = "error", kind = "noDoc", msg = "本场会议还没有上传任免文件" });

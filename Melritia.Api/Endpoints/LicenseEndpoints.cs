@@ -69,7 +69,7 @@ public static class LicenseEndpoints
             // Audit logging is best-effort: any failure here is swallowed so the import result is
             // still returned.
             try {
-                var operator_ = p.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? "-";
+                var operatorName = p.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? "-";
                 // A missing or non-numeric uid claim stores a null user id rather than failing the
                 // request.
                 int? operatorId = int.TryParse(p.FindFirst("uid")?.Value, out var oid) ? oid : null;
@@ -77,7 +77,7 @@ public static class LicenseEndpoints
                 // context is registered.
                 if (ctx.RequestServices.GetService(typeof(MelritiaDbContext)) is MelritiaDbContext db) {
                     db.AuditLogs.Add(new Melritia.Domain.Entities.AuditLog {
-                        At = DateTime.Now, UserId = operatorId, UserName = operator_, Role = p.FindFirst(System.Security.Claims.ClaimTypes.Role)?.Value,
+                        At = DateTime.Now, UserId = operatorId, UserName = operatorName, Role = p.FindFirst(System.Security.Claims.ClaimTypes.Role)?.Value,
                         Action = result.ok ? "导入许可证" : "导入许可证失败", Target = lic.Status.Serial, Detail = result.msg, Device = "API",
                     });
                     await db.SaveChangesAsync();

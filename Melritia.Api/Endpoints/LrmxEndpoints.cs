@@ -13,7 +13,7 @@ public static class LrmxEndpoints
     public static void MapLrmxEndpoints(this WebApplication app)
     {
         // 导入一个 .lrmx，落库并复制照片
-        Melritia.Api.Compat.NetCompat.NoAntiforgery(app.MapPost("/api/admin/lrmx/import", async (IFormFile file,
+        app.MapPost("/api/admin/lrmx/import", async (IFormFile file,
             [Microsoft.AspNetCore.Mvc.FromForm] int meetingId,
             [Microsoft.AspNetCore.Mvc.FromForm] int dryRun,
             System.Security.Claims.ClaimsPrincipal p,
@@ -57,11 +57,11 @@ public static class LrmxEndpoints
                     });
 
                 // Without a name claim the operator is recorded as a dash.
-                var operator_ = p.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? "—";
+                var operatorName = p.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? "—";
                 var mediaDir = IO.Path.Combine(env.ContentRootPath, "App_Data");
                 // The temp file is still present here, so the import can read from it before it is
                 // removed.
-                var r = await LrmxImportService.ImportAsync(db, person, meetingId, mediaDir, tmp, IO.Path.GetFileName(file.FileName), operator_);
+                var r = await LrmxImportService.ImportAsync(db, person, meetingId, mediaDir, tmp, IO.Path.GetFileName(file.FileName), operatorName);
                 return Results.Ok(new {
                     ok = true, created = r.Created, cadreId = r.CadreId, name = r.Name, resumes = r.Resumes, family = r.Family,
                     photo = r.Photo, onRoster = r.OnRoster, version = r.Version,
@@ -69,6 +69,6 @@ public static class LrmxEndpoints
                 });
             } finally { try { if (IO.File.Exists(tmp)) IO.File.Delete(tmp); } catch { } }
         })
-        .RequireAuthorization());
+        .RequireAuthorization().DisableAntiforgery();
     }
 }

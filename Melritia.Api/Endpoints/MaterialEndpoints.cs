@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Melritia.Api.Auth;
-using Melritia.Api.Compat;
 using Melritia.Domain;
 using Melritia.Domain.Entities;
 using Melritia.Infrastructure;
@@ -52,7 +51,7 @@ public static class MaterialEndpoints
             int m = 0;
             if (mat?.Version != null && mat.Version.StartsWith("v")) int.TryParse(mat.Version[1..],out m);
             var newVer = "v"+(m+1);
-            var by = p.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value ?? "—";
+            var by = p.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? "—";
             int matId;
             if (mat is null)
             {
@@ -98,7 +97,7 @@ public static class MaterialEndpoints
                 size=file.Length, sizeText=file.Length>=1048576?(file.Length/1024.0/1024.0).ToString("0.0")+" MB":(file.Length/1024).ToString()+" KB",
                 version=newVer, statusText="待审核", uploadedAt=DateTime.Now.ToString("yyyy-MM-dd HH:mm"), msg="上传成功（"+newVer+"）"
             });
-        }).RequireAuthorization().NoAntiforgery();
+        }).RequireAuthorization().DisableAntiforgery();
 
         // ===== 任免文件：上传（按处室一个文件，「整会」=deptId 留空） =====
         app.MapPost("/api/admin/appointdocs/upload", async (IFormFile file,
@@ -131,7 +130,7 @@ public static class MaterialEndpoints
             int m = 0;
             if (existing?.Version != null && existing.Version.StartsWith("v")) int.TryParse(existing.Version[1..], out m);
             var newVer = "v"+(m+1);
-            var by = p.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value ?? "—";
+            var by = p.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? "—";
             var rosterCount = await db.MeetingCadres.CountAsync(x => x.MeetingId == meetingId);
             int docId;
             if (existing is not null)
@@ -215,8 +214,8 @@ public static class MaterialEndpoints
                 .Select(x => x.CadreId).ToListAsync();
             if (linkedIds.Count > 0)
             {
-                var filePersonDoc = await db.AppointDocs.FirstAsync(x => x.Id == docId);
-                filePersonDoc.Persons = linkedIds.Count;
+                var doc = await db.AppointDocs.FirstAsync(x => x.Id == docId);
+                doc.Persons = linkedIds.Count;
                 await db.SaveChangesAsync();
             }
 
@@ -234,7 +233,7 @@ public static class MaterialEndpoints
                 ambiguousNames=matchResult?.Ambiguous.Select(x=>x.Item1).ToList() ?? new List<string>(),
                 msg=linkedIds.Count>0 ? $"上传成功（{newVer}，已关联 {linkedIds.Count} 名干部）" : "上传成功（"+newVer+"，未关联干部）"
             });
-        }).RequireAuthorization().NoAntiforgery();
+        }).RequireAuthorization().DisableAntiforgery();
 
         // ===== 任免文件：修改关联干部 =====
         app.MapPost("/api/admin/appointdocs/{id:int}/cadres", async (int id, CadreIdsReq req, System.Security.Claims.ClaimsPrincipal p, MelritiaDbContext db) =>
@@ -317,13 +316,13 @@ public static class MaterialEndpoints
             if (m is null || string.IsNullOrEmpty(m.FilePath)) return Results.NotFound();
             var full = Path.Combine(env.ContentRootPath, "App_Data", m.FilePath);
             if (!File.Exists(full)) return Results.NotFound();
-            var ext = m.FilePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? "application/pdf"
+            var contentType = m.FilePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? "application/pdf"
                       : m.FilePath.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png"
                       : m.FilePath.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)
                         || m.FilePath.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) ? "image/jpeg"
                       : "application/octet-stream";
             // inline，支持分段请求
-            return Results.File(full, ext, enableRangeProcessing: true);
+            return Results.File(full, contentType, enableRangeProcessing: true);
         }).RequireAuthorization();
 
         app.MapGet("/api/admin/appointdocs/{id:int}/preview", async (int id, MelritiaDbContext db, IWebHostEnvironment env) =>
@@ -391,7 +390,7 @@ public static class MaterialEndpoints
             if (file is null || file.Length == 0) return Results.Ok(new { ok=false, error="未收到回执文件" });
             if (file.Length > 8L * 1024 * 1024) return Results.Ok(new { ok=false, error="回执文件过大（超过 8 MB）" });
 
-            var by = p.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value ?? "—";
+            var by = p.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? "—";
             // 已有的去重键放进内存，避免逐行查库
             var existed = await db.ReadReceipts.AsNoTracking()
                 .Select(x => x.MeetingId + "|" + x.CadreId + "|" + x.MaterialType + "|" + x.PadNo)
@@ -425,7 +424,7 @@ public static class MaterialEndpoints
             await db.SaveChangesAsync();
             await Audit(db, p, "导入已阅回执", file.FileName, $"新增 {added} 条，重复 {dup} 条，无效 {bad} 条");
             return Results.Ok(new { ok=true, added, duplicate=dup, invalid=bad, msg=$"导入完成：新增 {added} 条，重复 {dup} 条，无效 {bad} 条" });
-        }).RequireAuthorization().NoAntiforgery();
+        }).RequireAuthorization().DisableAntiforgery();
 
         app.MapGet("/api/admin/receipts", async (int? meetingId, MelritiaDbContext db) =>
         {
@@ -443,8 +442,8 @@ public static class MaterialEndpoints
         db.AuditLogs.Add(new AuditLog {
             At = DateTime.Now,
             UserId = int.TryParse(p.FindFirst("uid")?.Value, out var u) ? u : null,
-            UserName = p.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value,
-            Role = p.FindFirst("http://schemas.microsoft.com/ws/2008/06/identity/claims/role")?.Value,
+            UserName = p.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value,
+            Role = p.FindFirst(System.Security.Claims.ClaimTypes.Role)?.Value,
             Action = action, Target = target, Detail = detail, Device = "API"
         });
         await db.SaveChangesAsync();

@@ -123,8 +123,7 @@ public static class WriteEndpoints
         {
             var m = await db.Meetings.FirstOrDefaultAsync(x => x.Id == id);
             if (m is null) return Results.Ok(new { ok = false, message = "会议不存在" });
-            var all = Domain.MeetingStatus.All;
-            if (!all.Contains(req.status ?? "")) return Results.Ok(new { ok = false, message = "状态非法" });
+            if (!Domain.MeetingStatus.All.Contains(req.status ?? "")) return Results.Ok(new { ok = false, message = "状态非法" });
             if (!Auth.MeetingGuard.CanTransition(m.Status, req.status))
                 return Results.Json(new { ok = false, message = Auth.MeetingGuard.TransitionDenied(m.Status, req.status), allowed = Auth.MeetingGuard.AllowedNext(m.Status) }, statusCode: 409);
             var old = m.Status; m.Status = req.status; m.UpdatedAt = DateTime.Now;

@@ -250,7 +250,7 @@ public class ScopeGuardTests(AppFixture f)
         Task<ScopeGuard.Scope> Of(string acc) => ScopeGuard.ResolveAsync(new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, acc) })), db);
         async Task<ScopeGuard.Scope> User(string? scope) => await Of((await AccountTests.UserAsync(f, scope)).Acc);
         var yichu = await db.Depts.Where(d => d.Code == "yichu").Select(d => d.Id).FirstAsync();
-        var all = await User(ScopeGuard.AllOfAll);
+        var all = await User(ScopeGuard.AllDepts);
         Assert.True(all.IsAll && all.CanWrite);
         var own = await User(ScopeGuard.OwnDept);
         Assert.True(!own.IsAll && own.CanWrite && own.DeptId == yichu);

@@ -53,7 +53,7 @@ public class MeetingTests(AppFixture f)
         await SetDept(a, await DeptId("yichu"));
         await SetDept(b, await DeptId("erchu"));
         var own = (await AccountTests.UserAsync(f, ScopeGuard.OwnDept)).C;
-        var all = (await AccountTests.UserAsync(f, ScopeGuard.AllOfAll)).C;
+        var all = (await AccountTests.UserAsync(f, ScopeGuard.AllDepts)).C;
         Assert.Equal(new[] { a }, Ids((await Call(Get, $"/api/meetings/{mid}/cadres", null, own)).J));
         Assert.Equal(new[] { a, b }, Ids((await Call(Get, $"/api/meetings/{mid}/cadres", null, all)).J));
     }
