@@ -162,8 +162,8 @@ public static class CryptoVectors
         bool b5 = h3 == e4; ok &= b5;
         sb.AppendLine($"  SM3(\"abcd\"x16) {(b5 ? "✔" : "✖")}  {h3}");
 
-        var h4 = string.Concat(Enumerable.Repeat("a", 1000));
-        var h5 = Sm3.Hex(Sm3.Hash(System.Text.Encoding.ASCII.GetBytes(h4)));
+        var s1000 = string.Concat(Enumerable.Repeat("a", 1000));
+        var h5 = Sm3.Hex(Sm3.Hash(System.Text.Encoding.ASCII.GetBytes(s1000)));
         sb.AppendLine($"  SM3(1000个a)   {h5}");
 
         // CBC 往返

@@ -20,7 +20,7 @@ public static class DocNameMatcher
         public string? Error { get; set; }
         public int TextLength { get; set; }
         /// <summary>唯一命中：(干部 Id, 姓名, 在全文中的首次位置)。</summary>
-        public List<(int Id, string Name, int pos)> InFile { get; set; } = new();
+        public List<(int Id, string Name, int Pos)> InFile { get; set; } = new();
         /// <summary>在文中出现、但被多名在库干部共用的姓名 → 人工定夺。</summary>
         public List<(string Name, List<int> Ids)> Ambiguous { get; set; } = new();
         /// <summary>「同志」前出现、但库里没有的词 → 有人非绑定干部或填报有误。</summary>
@@ -67,21 +67,21 @@ public static class DocNameMatcher
                 r.InFile.Add((g.First().cadreId, name, positions[0]));        // 唯一命中
         }
         // The final order is by first appearance in the text, not by name length.
-        r.InFile = r.InFile.OrderBy(x => x.pos).ToList();
+        r.InFile = r.InFile.OrderBy(x => x.Pos).ToList();
 
         // 二次扫描：任意 2~4 字中文姓名后紧跟「同志」且不在库里 → 有人非绑定干部或填报有误。
         var known = new HashSet<string>(work.Select(x => x.name));
         // Longest names are masked first, so a shorter name inside a longer one can't split it.
         // Masks keep the original length.
-        var seenText = text;
+        var maskedText = text;
         foreach (var g in work.GroupBy(x => x.name).OrderByDescending(g => g.Key.Length))
-            seenText = seenText.Replace(g.Key, new string('○', g.Key.Length));   // 库内姓名全部屏蔽
+            maskedText = maskedText.Replace(g.Key, new string('○', g.Key.Length));   // 库内姓名全部屏蔽
         // The lookahead leaves 同志 unconsumed and takes up to 4 characters. "免去张三同志" captures
         // "免去张三", which TrimLeading cuts to "张三".
-        var mUn = Regex.Matches(seenText, @"([\u4e00-\u9fa5]{2,4})(?=同志)");
-        foreach (Match mm in mUn)
+        var unknownMatches = Regex.Matches(maskedText, @"([\u4e00-\u9fa5]{2,4})(?=同志)");
+        foreach (Match m in unknownMatches)
         {
-            string raw = mm.Groups[1].Value;
+            string raw = m.Groups[1].Value;
             // 姓名前常黏着「免去」「任命」等固定搭配，先剥掉再判断。
             string s = TrimLeading(raw);
             // The stripped name must keep 2+ characters. Repeats are reported once, at their first
@@ -174,15 +174,13 @@ public static class DocNameMatcher
         if (entry == null) return null;
         using var sr = new StreamReader(entry.Open(), Encoding.UTF8);
         string xml = sr.ReadToEnd();
-        var sb = new StringBuilder(xml.Length / 4);
         // Paragraph ends and breaks become newlines before tags are removed, so ExtractTitle can
         // split by line. Entities are decoded last, so decoded "<" text isn't stripped as a tag.
         string s = Regex.Replace(xml, @"</w:p>", "\n");
         s = Regex.Replace(s, @"<w:br[^>]*/>", "\n");
         s = Regex.Replace(s, @"<w:tab[^>]*/>", " ");
         s = Regex.Replace(s, @"<[^>]+>", "");
-        sb.Append(WebUtility.HtmlDecode(s));
-        return sb.ToString();
+        return WebUtility.HtmlDecode(s);
     }
 
     private static string? RunTool(string exe, params string[] args)

@@ -104,11 +104,11 @@ public static class LrmxImportService
 
             if (!string.IsNullOrEmpty(sourceFile) && System.IO.File.Exists(sourceFile))
             {
-                var rel = string.IsNullOrWhiteSpace(originalName) ? "任免审批表.lrmx" : originalName;
+                var fileName = string.IsNullOrWhiteSpace(originalName) ? "任免审批表.lrmx" : originalName;
                 // The timestamp in the name keeps each uploaded copy as a separate file; only the
                 // extension comes from the original name.
                 var relDoc = Path.Combine("uploads", meetingId.ToString(), cadre.Id.ToString(),
-                    $"t30_{DateTime.Now:yyyyMMddHHmmss}{Path.GetExtension(rel).ToLowerInvariant()}").Replace('\\', '/');
+                    $"t30_{DateTime.Now:yyyyMMddHHmmss}{Path.GetExtension(fileName).ToLowerInvariant()}").Replace('\\', '/');
                 var fullDoc = Path.Combine(appDataRoot, relDoc);
                 Directory.CreateDirectory(Path.GetDirectoryName(fullDoc)!);
                 System.IO.File.Copy(sourceFile, fullDoc, true);
@@ -125,7 +125,7 @@ public static class LrmxImportService
                 // there is only one t30 row for each meeting and cadre.
                 if (old != null)
                 {
-                    old.FileName = rel; old.FilePath = relDoc;
+                    old.FileName = fileName; old.FilePath = relDoc;
                     old.FileSize = new FileInfo(fullDoc).Length;
                     old.Version = ver; old.UploadedBy = uploader; old.UploadedAt = DateTime.Now;
                     old.Status = "pending";
@@ -138,7 +138,7 @@ public static class LrmxImportService
                     {
                         MeetingId = meetingId, DeptId = cadre.DeptId, CadreId = cadre.Id,
                         Type = "t30", Title = cadre.Name + "_任免审批表",
-                        FileName = rel, FilePath = relDoc, FileSize = new FileInfo(fullDoc).Length,
+                        FileName = fileName, FilePath = relDoc, FileSize = new FileInfo(fullDoc).Length,
                         Pages = 0, Version = ver, UploadedBy = uploader, UploadedAt = DateTime.Now,
                         Status = "pending",
                     });

@@ -10,7 +10,7 @@ namespace Melritia.Infrastructure;
 /// <summary>
 /// 解析干部信息管理系统 3.0 导出的「任免审批表」(*.lrmx = UTF-8 XML)。
 ///
-/// 审计结论：顶层是根，不是 &lt;Person&gt; 包一层。
+/// 顶层是根，不是 &lt;Person&gt; 包一层。
 /// </summary>
 public static class LrmxImporter
 {

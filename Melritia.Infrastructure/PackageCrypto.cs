@@ -124,9 +124,9 @@ public static class PackageCrypto
         if (plainSize <= 0 || plainSize > 512 * 1024 * 1024L)
             throw new CryptographicException("头部记录的长度异常，文件可能已损坏");
 
-        var salt = pkg.AsSpan(12, 16).ToArray();
-        var iv   = pkg.AsSpan(28, 16).ToArray();
-        var mac  = pkg.AsSpan(52, 32).ToArray();
+        var salt = pkg.AsSpan(12, SaltSize).ToArray();
+        var iv   = pkg.AsSpan(28, IvSize).ToArray();
+        var mac  = pkg.AsSpan(52, HmacSize).ToArray();
         var ct   = pkg.AsSpan(HeaderSize).ToArray();
 
         var (encKey, macKey) = DeriveKeys(masterKey, salt);
@@ -168,8 +168,7 @@ public static class PackageCrypto
         var mac = Sm3.Hmac(masterKey, s2);
 
         // Only the first 16 of the 32 HMAC bytes become the SM4 key; the MAC key keeps all 32.
-        var enc = k1[..16];                  // SM4-128 的子密钥只要 16 字节
-        return (enc, mac);
+        return (k1[..16], mac);              // SM4-128 的子密钥只要 16 字节
     }
 
     /// ════════════════════════════════════════════════════

@@ -18,7 +18,7 @@ public class PackageExporter
     public byte[] MasterKey()
     {
         string b64 = SysConfigStore.GetOrCreate(
-            _db.Database.GetConnectionString() ?? "server=127.0.0.1;port=3307;database=melritia;user=melritia;password='';CharSet=utf8mb4;SslMode=None;AllowPublicKeyRetrieval=true;ConnectionTimeout=10;DefaultCommandTimeout=30;MinimumPoolSize=2;MaximumPoolSize=40;ConnectionIdleTimeout=60;ConnectionLifeTime=300",
+            _db.Database.GetConnectionString() ?? DbConfig.DefaultMySql,
             "PackageSm4Key", PackageCrypto.NewMasterKeyBase64,
             "数据包 SM4 主密钥（勿外泄；轮换需同时更新 APK）");
         // A blank value means the config store could not supply a key. Export stops here rather
@@ -27,8 +27,8 @@ public class PackageExporter
         var key = Convert.FromBase64String(b64);
         // The key must decode to exactly 32 bytes. Any other length aborts instead of being padded
         // or truncated.
-        if (key.Length != 32)
-            throw new InvalidOperationException($"主密钥长度异常：{key.Length} 字节（应为 {32}）");
+        if (key.Length != PackageCrypto.MasterKeySize)
+            throw new InvalidOperationException($"主密钥长度异常：{key.Length} 字节（应为 {PackageCrypto.MasterKeySize}）");
         return key;
     }
 
@@ -122,9 +122,8 @@ public class PackageExporter
         var meeting = await _db.Meetings.FirstOrDefaultAsync(x => x.Id == meetingId)
                       ?? throw new InvalidOperationException($"会议不存在: {meetingId}");
         var deptsAll = await _db.Depts.OrderBy(x => x.Sort).ToListAsync();
-        // This map holds department codes, not names. Full names come from deptNameOnly.
-        var deptNameMap = deptsAll.ToDictionary(x => x.Id, x => x.Code);
-        var deptNameOnly = deptsAll.ToDictionary(x => x.Id, x => x.Name);   // 部门全名
+        var deptCodeMap = deptsAll.ToDictionary(x => x.Id, x => x.Code);
+        var deptNameMap = deptsAll.ToDictionary(x => x.Id, x => x.Name);   // 部门全名
         PadGlobalCfg? cfg = null;
         try
         {
@@ -152,7 +151,7 @@ public class PackageExporter
         var docs = await _db.AppointDocs.Where(x => x.MeetingId == meetingId && x.IsDeleted == 0).ToListAsync();
         var dicts = await _db.DictItems.Where(x => x.Enabled == 1).OrderBy(x => x.Sort).ToListAsync();
 
-        var pkgBindNo = pkg == null ? new List<string>() : await _db.PackageDevices
+        var boundPadNos = pkg == null ? new List<string>() : await _db.PackageDevices
             .Join(_db.PadDevices, pd => pd.PadId, d => d.Id, (pd, d) => new { pd, d })
             .Where(x => x.pd.PackageId == pkg.Id)
             .Select(x => x.d.PadNo)
@@ -247,7 +246,7 @@ public class PackageExporter
             ["allowFontChange"] = (cfg?.allowFontChange ?? pkg?.AllowFontChange ?? 1).ToString(),
             ["switches"] = cfg != null ? cfg.SwitchesJson() : (pkg?.SwitchesJson ?? "{}"),
             ["matOrder"] = JsonSerializer.Serialize(matOrder),
-            ["padBound"] = JsonSerializer.Serialize(pkgBindNo),
+            ["padBound"] = JsonSerializer.Serialize(boundPadNos),
             ["needPwd"] = pkg?.Encrypt == "sm4_pwd" ? "1" : "0",
             ["pwdHash"] = pkg?.PwdHash,
             ["generatedAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
@@ -265,7 +264,7 @@ public class PackageExporter
                 ("$a", d.Id), ("$b", d.Code), ("$c", d.Name), ("$d", d.Sort), ("$e", d.Enabled));
 
         // pad_bound
-        foreach (var no in pkgBindNo)
+        foreach (var no in boundPadNos)
             await Exec(conn, "insert or ignore into pad_bound(no) values($a)", ("$a", no));
 
         // ===== cadres =====
@@ -278,8 +277,8 @@ public class PackageExporter
             // deptCode and deptName become SQL NULL when the cadre has no department or the
             // department id is unknown. The "!" only silences the compiler, and Exec maps the null
             // to DBNull.
-            var deptCode = c.DeptId != null && deptNameMap.ContainsKey(c.DeptId.Value) ? deptNameMap[c.DeptId.Value] : null;
-            var deptName = c.DeptId != null && deptNameOnly.ContainsKey(c.DeptId.Value) ? deptNameOnly[c.DeptId.Value] : null;
+            var deptCode = c.DeptId != null && deptCodeMap.ContainsKey(c.DeptId.Value) ? deptCodeMap[c.DeptId.Value] : null;
+            var deptName = c.DeptId != null && deptNameMap.ContainsKey(c.DeptId.Value) ? deptNameMap[c.DeptId.Value] : null;
             var photoUri = PhotoDataUri(c.PhotoPath);
             await Exec(conn, """
                 insert into cadres(id,deptCode,deptName,sortNo,issueNo,name,sex,birth,nation,
@@ -361,7 +360,7 @@ public class PackageExporter
                 insert into appointdocs(id,deptCode,docNo,title,persons,pages,version,status)
                 values($a,$b,$c,$d,$e,$f,$g,$h)
                 """,
-                ("$a", doc.Id), ("$b", doc.DeptId != null && deptNameMap.ContainsKey(doc.DeptId.Value) ? deptNameMap[doc.DeptId.Value] : "single"), ("$c", doc.DocNo), ("$d", doc.Title),
+                ("$a", doc.Id), ("$b", doc.DeptId != null && deptCodeMap.ContainsKey(doc.DeptId.Value) ? deptCodeMap[doc.DeptId.Value] : "single"), ("$c", doc.DocNo), ("$d", doc.Title),
                 ("$e", doc.Persons), ("$f", doc.Pages), ("$g", doc.Version), ("$h", doc.Status));
 
         // 任免文件原件：把上传的 Word 转 PDF 存进包，PAD 端直接显示原件（任免表）
@@ -439,7 +438,7 @@ public class PackageExporter
             Path = outPath, Bytes = fi.Length,
             PkgNo = cfgMap["pkgNo"] ?? "", Cadres = cadres.Count, Resumes = resumes.Count,
             Families = families.Count, Notes = notes.Count, Materials = mats.Count,
-            PdfFiles = pdfCount, Docs = docs.Count, PadBound = pkgBindNo.Count
+            PdfFiles = pdfCount, Docs = docs.Count, PadBound = boundPadNos.Count
         };
     }
 
@@ -448,12 +447,12 @@ public class PackageExporter
     {
         if (string.IsNullOrWhiteSpace(m.FilePath) || string.IsNullOrWhiteSpace(PhotoRoot))
             return null;
-        var abs2 = Path.Combine(PhotoRoot.Replace('/', Path.DirectorySeparatorChar), m.FilePath.Replace('/', Path.DirectorySeparatorChar));
+        var abs = Path.Combine(PhotoRoot.Replace('/', Path.DirectorySeparatorChar), m.FilePath.Replace('/', Path.DirectorySeparatorChar));
         var cacheDir = Path.Combine(PhotoRoot, "_pdfcache");
         // The cache name is "{Id}_{Version}", e.g. "57_2". Material and appointment-document PDFs
         // share one cache directory, and the "doc_" prefix on the latter keeps them from
         // colliding.
-        return PdfConverter.ToPdf(abs2, cacheDir, $"{m.Id}_{m.Version}");
+        return PdfConverter.ToPdf(abs, cacheDir, $"{m.Id}_{m.Version}");
     }
 
     /// <summary>给 PDF 起个显示名（Word 改 .pdf 后缀）。</summary>
